@@ -16,17 +16,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Web.Http;
-using BRIVERIA.PCSettingServer;
 using BRIVERIA.Galteno.FileManager.Utility;
-using BRIVERIA.Galteno.FileManager.Utility.Reporter;
-using BRIVERIA.Galteno.P2pTransfer.WebApi;
 using BRIVERIA.Galteno.Signaling;
-using LumiSoft.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PRAPIHelper;
 using Thinktecture.Relay.OnPremiseConnector;
-using UdtWrapper;
 using ZACommandWrapper;
 using ZACommandWrapper.Connectivity;
 using System.Collections.Concurrent;
@@ -98,7 +92,7 @@ namespace BRIVERIA.Galteno
         /// <summary>
         /// Retrives the HTTP(S) connector.
         /// </summary>
-        public WebSocketRelayConnector WsRelayConnector { get; private set; } = new WebSocketRelayConnector();
+        public WebSocketHandler WsRelayConnector { get; private set; } = new WebSocketHandler();
 
         public PBK pk { get; private set; }
 

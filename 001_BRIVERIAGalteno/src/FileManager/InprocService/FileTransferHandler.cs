@@ -19,7 +19,7 @@ using System.Web;
 using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
 using static BRIVERIA.Galteno.RuleManagement.Utility.DefinedData;
-using static BRIVERIA.Galteno.FileManager.Utility.DefinedData;
+using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 
 namespace BRIVERIA.Galteno.FileManager.InprocService
 {

@@ -1,4 +1,5 @@
 using BRIVERIA.Galteno.FileManager.Rpc.Message;
+using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
 using BRIVERIA.Galteno.Sync.Rpc.Message;
 using ProtoBuf;
 using System;
@@ -36,6 +37,12 @@ namespace BRIVERIA.Galteno.FileManager.Rpc
             { RpcType.SyncItemMove, typeof(SyncItemMoveRequest) },
             { RpcType.SyncItemCopy, typeof(SyncItemCopyRequest) },
             { RpcType.SyncItemRemove, typeof(SyncItemRemoveRequest) },
+
+            //-- RemoteDesktop
+            { RpcType.StartRelayProxy, typeof(StartRelayProxyRequest) },
+            { RpcType.StartP2pProxy, typeof(StartP2pProxyRequest) },
+            { RpcType.StartTcpProxy, typeof(StartTcpProxyRequest) },
+            { RpcType.StopTcpProxy, typeof(StopTcpProxyRequest) },
         };
 
         [ProtoMember(2)]
@@ -156,6 +163,12 @@ namespace BRIVERIA.Galteno.FileManager.Rpc
             { RpcType.SyncItemMove, typeof(SyncItemMoveResponse) },
             { RpcType.SyncItemCopy, typeof(SyncItemCopyResponse) },
             { RpcType.SyncItemRemove, typeof(SyncItemRemoveResponse) },
+
+            //-- RemoteDesktop
+            { RpcType.StartRelayProxy, typeof(StartRelayProxyResponse) },
+            { RpcType.StartP2pProxy, typeof(StartP2pProxyResponse) },
+            { RpcType.StartTcpProxy, typeof(StartTcpProxyResponse) },
+            { RpcType.StopTcpProxy, typeof(StopTcpProxyResponse) },
         };
 
         [ProtoMember(2)]

@@ -12,7 +12,7 @@ using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
 using BRIVERIA.Galteno.Signaling;
 using BRIVERIA.Galteno.Signaling.Info;
-using BRIVERIA.Galteno.RemoteDesktop.Rpc;
+using BRIVERIA.Galteno.FileManager.Rpc;
 using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
 
@@ -77,7 +77,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                             {
                                 wsTicket = await Core.Instance.GetWebSocketTicket();
 
-                                WebSocketRelayConnector rdpConn = await Core.Instance.CreateRdpRelayConnector(wsTicket, agentReq.Ticket, 0);
+                                WebSocketHandler rdpConn = await Core.Instance.CreateRdpRelayConnector(wsTicket, agentReq.Ticket, 0);
 
                                 RelayProxyChannel channel = new RelayProxyChannel(rdpConn);
                                 RdpProxyHost rdphost = new RdpProxyHost(channel);
@@ -87,7 +87,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                     {
                                         Core.Instance.RdpRelayCount = 0;
                                         channel.Dispose();
-                                        if (rdpConn.State != System.Net.WebSockets.WebSocketState.Closed)
+                                        if (rdpConn.GetWebSocketState() != System.Net.WebSockets.WebSocketState.Closed)
                                         {
                                             rdpConn.Close();
                                         }
@@ -97,7 +97,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                 rdphost.Start(3389);
                                 Core.Instance.RdpRelayCount = 1;
                                 
-                                if (!rdpConn.IsReady)
+                                if (!rdpConn.IsWebSocketReady())
                                 {
                                     startRdpState = RdpSettingState.ChannelFailed;
                                 }

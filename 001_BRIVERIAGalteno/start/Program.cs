@@ -1,0 +1,49 @@
+using System;
+using System.Diagnostics;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace BRIVERIA.Galteno.Start
+{
+    /// <summary>
+    /// Starts Galteno: logs to the console, registers with the cloud at the server URL and serves
+    /// relayed requests until stopped.
+    /// Usage: Galteno.Start.exe [--server URL] [--cusid ID] [--email ADDRESS] [--ticket TICKET] [--name SYMBOLIC_NAME]
+    /// </summary>
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            Trace.Listeners.Add(new ConsoleTraceListener());
+            Trace.AutoFlush = true;
+
+            string server = Option(args, "--server", Constants.zA_default_baseUrl.AbsoluteUri);
+
+            Core core = Core.Instance;
+            core.SetNotificationInterface((eventId, content) =>
+            {
+                Console.WriteLine($"Notification [{eventId}]: {Encoding.UTF8.GetString(content ?? new byte[0])}");
+                return Task.CompletedTask;
+            });
+            core.UpdateServerUrl(server);
+
+            int result = core.RegisterCommand(Option(args, "--cusid", "provider"), Option(args, "--email", "provider@localhost"), Option(args, "--ticket", "ticket"), Option(args, "--name", "Galteno"), "Galteno.Start");
+            if (result != 0)
+            {
+                Console.Error.WriteLine($"Registration at [{server}] failed: {result}");
+                return 1;
+            }
+
+            Console.WriteLine($"Serving relayed requests from [{server}]; stop with Ctrl+C.");
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+
+        private static string Option(string[] args, string name, string defaultValue)
+        {
+            int index = Array.IndexOf(args, name);
+            return (index >= 0 && index + 1 < args.Length) ? args[index + 1] : defaultValue;
+        }
+    }
+}
