@@ -26,6 +26,8 @@ namespace BRIVERIA.Galteno.Start
                 Console.WriteLine($"Notification [{eventId}]: {Encoding.UTF8.GetString(content ?? new byte[0])}");
                 return Task.CompletedTask;
             });
+            core.mappingRequestEvent += (s, e) => PrintHostRequest("Mapping request", e as HostRequestEventArgs);
+            core.pairDeviceRequestEvent += (s, e) => PrintHostRequest("Pair device request", e as HostRequestEventArgs);
             core.UpdateServerUrl(server);
 
             int result = core.RegisterCommand(Option(args, "--cusid", "provider"), Option(args, "--email", "provider@localhost"), Option(args, "--ticket", "ticket"), Option(args, "--name", "Galteno"), "Galteno.Start");
@@ -38,6 +40,11 @@ namespace BRIVERIA.Galteno.Start
             Console.WriteLine($"Serving relayed requests from [{server}]; stop with Ctrl+C.");
             Thread.Sleep(Timeout.Infinite);
             return 0;
+        }
+
+        private static void PrintHostRequest(string kind, HostRequestEventArgs e)
+        {
+            Console.WriteLine($"{kind} [{e.Url}]: {e.Body}");
         }
 
         private static string Option(string[] args, string name, string defaultValue)
