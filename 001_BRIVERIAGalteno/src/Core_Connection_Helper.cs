@@ -140,6 +140,11 @@ namespace BRIVERIA.Galteno
         }
         #endregion
 
+        /// <summary>
+        /// The caller name of the last registration, for RecoveryManager's re-registration.
+        /// </summary>
+        public string CallerAppName => _CallerAppName;
+
         #region Host requests
         public void RaiseMappingRequest(EventArgs e)
         {

@@ -1,7 +1,8 @@
 namespace BRIVERIA.Galteno
 {
     /// <summary>
-    /// The commands of RpcGaltenoAgentRequest that the service agent accepts.
+    /// The commands of RpcGaltenoAgentRequest that the service agent accepts (the native stand-in,
+    /// stubs/GaltenoServiceAgent, uses the same values).
     /// </summary>
     public enum ServiceRpcCmd
     {
