@@ -1,0 +1,188 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http;
+using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.Streaming;
+using Newtonsoft.Json.Linq;
+using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
+using Xunit;
+
+namespace Galteno.Tests
+{
+    [Collection("Core")]
+    public class StreamingTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private readonly byte[] _data = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
+
+        public StreamingTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        private string AddFile(string name)
+        {
+            string path = Path.Combine(_folder, name);
+            File.WriteAllBytes(path, _data);
+            string id = Guid.NewGuid().ToString("N");
+            Core.Instance.StreamingList[id] = path;
+            return id;
+        }
+
+        // StreamingController.Play through Web API's in-memory server with Core's route template
+        // (Mono cannot serve the HTTPS self-host reliably).
+        private static async Task<HttpResponseMessage> PlayAsync(string id, RangeHeaderValue range = null)
+        {
+            var config = new HttpConfiguration();
+            config.Routes.MapHttpRoute(name: "StreamingApi", routeTemplate: "{controller}/{action}/{fileNameId}");
+            using (var client = new HttpClient(new HttpServer(config)))
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/Streaming/Play/" + id);
+                request.Headers.Range = range;
+                return await client.SendAsync(request);
+            }
+        }
+
+        [Fact]
+        public async Task StreamingTargetRegistersFileAndStartsServerWithCloudCertificateAndBinding()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "netsh")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            string bindings = Path.Combine(_folder, "netsh-sslcert");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "netsh") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("NETSH_SSLCERT_FILE", bindings);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var cloud = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "RelayServer", "bin", "Debug", "net10.0", "RelayServer.dll")}\" --urls http://127.0.0.1:{port}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            try
+            {
+                cloud.OutputDataReceived += (s, e) => { };
+                cloud.BeginOutputReadLine();
+                for (int i = 0; i < 300 && !await Connects(port); i++)
+                {
+                    await Task.Delay(100);
+                }
+                Core.Instance.UpdateServerUrl($"http://127.0.0.1:{port}/");
+                Assert.Equal(0, Core.Instance.RegisterCommand("provider", "provider@localhost", "ticket", "Galteno", "StreamingTests"));
+
+                string path = Path.Combine(_folder, "clip.mp4");
+                File.WriteAllBytes(path, _data);
+                var request = new OnPremiseTargetRequest { Url = "Streaming", HttpHeaders = new System.Collections.Generic.Dictionary<string, string>(), Stream = new MemoryStream(Encoding.UTF8.GetBytes(path)) };
+                var response = new OnPremiseTargetResponse();
+                await new StreamingProcHandler().ProcessRequest(request, response, CancellationToken.None, null);
+
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                JObject answer = JObject.Parse(new StreamReader(response.Stream).ReadToEnd());
+                string id = (string)answer["Id"];
+                Assert.Equal(path, Core.Instance.StreamingList[id]);
+                Assert.Equal(Core.Instance.StreamingServerPort, (int)answer["Port"]);
+
+                // netsh bound the port to the certificate the cloud sent, which is in the machine store.
+                string[] binding = File.ReadAllLines(bindings).Single().Split(' ');
+                Assert.Equal($"127.0.0.1:{answer["Port"]}", binding[0]);
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadOnly);
+                Assert.NotEmpty(store.Certificates.Find(X509FindType.FindByThumbprint, binding[1], false));
+                store.Close();
+
+                Assert.Equal(_data, await (await PlayAsync(id)).Content.ReadAsByteArrayAsync());
+            }
+            finally
+            {
+                cloud.Kill();
+            }
+        }
+
+        private static async Task<bool> Connects(int port)
+        {
+            using (var client = new TcpClient())
+            {
+                try
+                {
+                    await client.ConnectAsync(IPAddress.Loopback, port);
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("clip.mp4", "video/mp4")]
+        [InlineData("CLIP.MKV", "video/webm")]
+        [InlineData("clip.bin", "application/octet-stream")]
+        public async Task PlayServesTheWholeFileWithTheMimeOfItsExtension(string name, string mime)
+        {
+            var response = await PlayAsync(AddFile(name));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("bytes", response.Headers.AcceptRanges);
+            Assert.Equal(mime, response.Content.Headers.ContentType.MediaType);
+            Assert.Equal(_data.Length, response.Content.Headers.ContentLength);
+            Assert.Equal(_data, await response.Content.ReadAsByteArrayAsync());
+        }
+
+        [Fact]
+        public async Task PlayServesAByteRange()
+        {
+            var response = await PlayAsync(AddFile("clip.mp4"), new RangeHeaderValue(100, 199));
+
+            Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+            Assert.Equal("bytes 100-199/1000", response.Content.Headers.ContentRange.ToString());
+            Assert.Equal("video/mp4", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal(_data.Skip(100).Take(100).ToArray(), await response.Content.ReadAsByteArrayAsync());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task PlayAnswersNotFoundForAnUnknownIdOrAGoneFile(bool registered)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            if (registered)
+            {
+                id = AddFile("gone.mp4");
+                File.Delete(Core.Instance.StreamingList[id]);
+            }
+
+            Assert.Equal(HttpStatusCode.NotFound, (await PlayAsync(id)).StatusCode);
+        }
+
+        [Fact]
+        public async Task PlayRefusesARangeUnitOtherThanBytes()
+        {
+            var range = new RangeHeaderValue(0, 9) { Unit = "items" };
+            var response = await PlayAsync(AddFile("clip.mp4"), range);
+
+            Assert.Equal(HttpStatusCode.RequestedRangeNotSatisfiable, response.StatusCode);
+            Assert.Equal("bytes */1000", response.Content.Headers.ContentRange.ToString());
+        }
+    }
+}
