@@ -140,21 +140,136 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
         #region Sync
 
-        private byte[] SyncRootsQuery(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncRootsQuery(RpcRequest request)
+        {
+            var response = new Sync.Rpc.Message.SyncRootsQueryResponse();
+            response.Result = (int)CheckSyncPermission(request, null, FileManagerRights.None);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Roots = Sync.Core.SyncEngine.Instance.QueryRoots();
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncRootAdd(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncRootAdd(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncRootAddRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncRootAddResponse();
+            response.Result = (int)CheckSyncPermission(request, content.LocalPath, FileManagerRights.Modify);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.AddRoot(content.LocalPath, out string rootId);
+                response.RootId = rootId;
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncRootRemove(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncRootRemove(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncRootRemoveRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncRootRemoveResponse();
+            response.Result = (int)CheckSyncRootPermission(request, content.RootId, FileManagerRights.Modify);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.RemoveRoot(content.RootId);
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncRootUpdate(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncRootUpdate(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncRootUpdateRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncRootUpdateResponse();
+            response.Result = (int)CheckSyncPermission(request, content.LocalPath, FileManagerRights.Modify);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.UpdateRoot(content.RootId, content.LocalPath);
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncItemsQuery(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncItemsQuery(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncItemsQueryRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncItemsQueryResponse();
+            response.Result = (int)CheckSyncRootPermission(request, content.RootId, FileManagerRights.Navigate);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.QueryItems(content.RootId, out var items);
+                response.Items = items;
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncItemMove(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncItemMove(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncItemMoveRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncItemMoveResponse();
+            response.Result = (int)CheckSyncRootPermission(request, content.RootId, FileManagerRights.Modify);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.MoveItem(content.RootId, content.ItemId, content.NewName);
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncItemCopy(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncItemCopy(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncItemCopyRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncItemCopyResponse();
+            response.Result = (int)CheckSyncRootPermission(request, content.RootId, FileManagerRights.Add);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.CopyItem(content.RootId, content.ItemId, content.NewName, out string itemId);
+                response.ItemId = itemId;
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
 
-        private byte[] SyncItemRemove(RpcRequest request) => throw new NotImplementedException();
+        private byte[] SyncItemRemove(RpcRequest request)
+        {
+            var content = (Sync.Rpc.Message.SyncItemRemoveRequest)request.Content;
+            var response = new Sync.Rpc.Message.SyncItemRemoveResponse();
+            response.Result = (int)CheckSyncRootPermission(request, content.RootId, FileManagerRights.Modify);
+            if (response.Result == (int)FileManagerResult.Success)
+            {
+                response.Result = (int)Sync.Core.SyncEngine.Instance.RemoveItem(content.RootId, content.ItemId);
+            }
+            return RpcResponse.Pack(request.Type, response);
+        }
+
+        /// <summary>
+        /// The file manager's permission for the client, then its right on the path (none to check when null).
+        /// </summary>
+        private FileManagerResult CheckSyncPermission(RpcRequest request, string path, FileManagerRights right)
+        {
+            if (RuleManager.Instance.VerifyPermission(DefinedData.FeatureType.FileManager, request.ClientCusid, request.ClientDeviceID) != DefinedData.RuleResult.Success)
+            {
+                return FileManagerResult.PermissionDenied;
+            }
+            if (path != null && !RuleManager.Instance.CheckFMRightsByCusid(path, right, request.ClientCusid))
+            {
+                return FileManagerResult.AccessDenied;
+            }
+            return FileManagerResult.Success;
+        }
+
+        /// <summary>
+        /// CheckSyncPermission on the root's folder; TargetItemNotFound for an unknown root.
+        /// </summary>
+        private FileManagerResult CheckSyncRootPermission(RpcRequest request, string rootId, FileManagerRights right)
+        {
+            FileManagerResult result = CheckSyncPermission(request, null, right);
+            if (result != FileManagerResult.Success)
+            {
+                return result;
+            }
+            if (!Sync.Core.SyncEngine.Instance.TryGetRoot(rootId, out var root))
+            {
+                return FileManagerResult.TargetItemNotFound;
+            }
+            return CheckSyncPermission(request, root.LocalPath, right);
+        }
 
         #endregion
     }
