@@ -539,7 +539,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                             ulong totalFileSize = Convert.ToUInt64(fileCheckParam);
 
-                            if (!File.Exists(tempFilePath2) && !retry_flag)
+                            if (!File.Exists(tempFilePath2) && retry_flag)
                             {
                                 await Core.Instance.SendNotificationAsync("UploadStart", Encoding.UTF8.GetBytes(newFilePath));
                             }
@@ -572,7 +572,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     break;
                                 }
 
-                                Rename(encodeFileName, targetDirPath, tempFilePath2, response);
+                                await Rename(encodeFileName, targetDirPath, tempFilePath2, response);
                                 if (cancellationToken.IsCancellationRequested == true)
                                 {
                                     response.StatusCode = HttpStatusCode.NoContent;
@@ -601,7 +601,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
             }
         }
 
-        private async void Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
+        private async Task Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
         {
             string filename = HttpUtility.UrlDecode(encodeFileName, System.Text.Encoding.UTF8);
             string newFilePathName = targetDirPath + "\\" + filename;
@@ -769,9 +769,11 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     nowPos++;
                                 }
                                 printHeader.Add(buffer[i]);
-                                if (nowPos == 2)
+                                // Taken once, at the end of the opening boundary line ("--B\r\n"); the closing
+                                // boundary ("\r\n--B--\r\n") is 4 bytes longer.
+                                if (nowPos == 2 && multipartHeadLen == 0)
                                 {
-                                    multipartHeadLen = printHeader.Count();
+                                    multipartHeadLen = printHeader.Count() + 4;
                                 }
                                 if (nowPos == 8)
                                 {
