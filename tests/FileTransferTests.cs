@@ -151,7 +151,8 @@ namespace Galteno.Tests
 
             for (int i = 0; i < 2; i++)
             {
-                var v2 = await Send("upload/file_v2", data, "tofolder", _dir, "tempname", $"v{i}.tmp", "filename", "d%20e.txt", "checksum", Md5(data));
+                // The client names the total size in the retry header; UploadStart comes while no part is kept yet.
+                var v2 = await Send("upload/file_v2", data, "tofolder", _dir, "tempname", $"v{i}.tmp", "filename", "d%20e.txt", "checksum", Md5(data), "retry", data.Length.ToString());
                 Assert.Equal(Md5(data), Encoding.UTF8.GetString(v2.Body));
             }
             Assert.Equal(data, System.IO.File.ReadAllBytes(Path.Combine(_dir, "d e.txt")));

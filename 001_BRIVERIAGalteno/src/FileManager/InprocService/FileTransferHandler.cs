@@ -539,7 +539,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                             ulong totalFileSize = Convert.ToUInt64(fileCheckParam);
 
-                            if (!File.Exists(tempFilePath2) && retry_flag)
+                            if (!File.Exists(tempFilePath2) && !retry_flag)
                             {
                                 await Core.Instance.SendNotificationAsync("UploadStart", Encoding.UTF8.GetBytes(newFilePath));
                             }
