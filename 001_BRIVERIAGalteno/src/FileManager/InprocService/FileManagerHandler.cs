@@ -128,13 +128,116 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
         #region P2P
 
-        private byte[] P2pDownload(RpcRequest request) => throw new NotImplementedException();
+        private byte[] P2pDownload(RpcRequest request)
+        {
+            var req = request.Content as P2pDownloadRequest;
+            var resp = new P2pDownloadResponse();
+            var result = P2pCheckRights(request, req.ItemPath, FileManagerRights.Get, FileManagerResult.AccessDenied);
+            if (result == FileManagerResult.Success)
+            {
+                if (!File.Exists(req.ItemPath))
+                {
+                    result = FileManagerResult.TargetItemNotFound;
+                }
+                else
+                {
+                    resp.Size = new FileInfo(req.ItemPath).Length;
+                    var task = new P2pFileSendingTask(req.TaskId, req.ChannelId, req.Blob, req.ItemPath, req.Offset);
+                    result = task.Register() ? FileManagerResult.Success : FileManagerResult.SystemError;
+                }
+            }
+            resp.Result = (int)result;
+            LogDebug($"P2pDownload() --> Task [{req.TaskId}] result [{result}] size [{resp.Size}].");
+            return RpcResponse.Pack(RpcType.P2pDownload, resp);
+        }
 
-        private byte[] P2pUpload(RpcRequest request) => throw new NotImplementedException();
+        private byte[] P2pUpload(RpcRequest request)
+        {
+            var req = request.Content as P2pUploadRequest;
+            var result = P2pRegisterReceiving(request, new P2pFileReceivingTask(req.TaskId, req.ChannelId, req.Blob, req.Size, req.TempFilePath, null, null), req.TempFilePath);
+            return RpcResponse.Pack(RpcType.P2pUpload, (int)result);
+        }
 
-        private byte[] P2pUploadV2(RpcRequest request) => throw new NotImplementedException();
+        private byte[] P2pUploadV2(RpcRequest request)
+        {
+            var req = request.Content as P2pUploadV2Request;
+            var result = P2pRegisterReceiving(request, new P2pFileReceivingTask(req.TaskId, req.ChannelId, req.Blob, req.Size, req.TempFilePath, req.FileName, req.Checksum), req.TempFilePath);
+            return RpcResponse.Pack(RpcType.P2pUploadV2, (int)result);
+        }
 
-        private byte[] ThumbnailP2P(RpcRequest request) => throw new NotImplementedException();
+        private byte[] ThumbnailP2P(RpcRequest request)
+        {
+            var req = request.Content as ThumbsP2PRequest;
+            var resp = new ThumbsP2PResponse();
+            var result = FileManagerResult.ArgumentsError;
+            if (req.Paths != null && req.Paths.Length > 0)
+            {
+                foreach (var path in req.Paths)
+                {
+                    result = P2pCheckRights(request, path, FileManagerRights.Get, FileManagerResult.AccessDenied);
+                    if (result != FileManagerResult.Success)
+                    {
+                        break;
+                    }
+                }
+            }
+
+            ThumbsResponse thumbs = null;
+            if (result == FileManagerResult.Success)
+            {
+                result = ThumbnailHelper.CreateThumbnails(req.Paths, req.Dimension, out thumbs);
+            }
+            if (result == FileManagerResult.Success)
+            {
+                byte[] data;
+                using (var mStream = new MemoryStream())
+                {
+                    ProtoBuf.Serializer.Serialize(mStream, thumbs);
+                    data = mStream.ToArray();
+                }
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                {
+                    resp.Checksum = BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "");
+                }
+                resp.Size = data.Length;
+                var task = new P2pThumbnailSendingTask(req.TaskId, req.ChannelId, req.Blob, data, req.Offset);
+                result = task.Register() ? FileManagerResult.Success : FileManagerResult.SystemError;
+            }
+            resp.Result = (int)result;
+            LogDebug($"ThumbnailP2P() --> Task [{req.TaskId}] result [{result}] size [{resp.Size}].");
+            return RpcResponse.Pack(RpcType.ThumbnailP2P, resp);
+        }
+
+        // An upload goes into the temp file's folder, which must exist and allow Add.
+        private FileManagerResult P2pRegisterReceiving(RpcRequest request, P2pFileReceivingTask task, string tempFilePath)
+        {
+            string dirPath = Path.GetDirectoryName(tempFilePath);
+            var result = P2pCheckRights(request, dirPath, FileManagerRights.Add, FileManagerResult.PermissionDenied);
+            if (result == FileManagerResult.Success)
+            {
+                if (!Directory.Exists(dirPath))
+                {
+                    result = FileManagerResult.DestPathNotFound;
+                }
+                else
+                {
+                    result = task.Register() ? FileManagerResult.Success : FileManagerResult.SystemError;
+                }
+            }
+            LogDebug($"P2pRegisterReceiving() --> Task [{task.Id}] result [{result}].");
+            return result;
+        }
+
+        // PermissionDenied when the account may not use the file manager, else the given result when it lacks the right on the path.
+        private FileManagerResult P2pCheckRights(RpcRequest request, string path, FileManagerRights right, FileManagerResult denied)
+        {
+            var checkResult = RuleManager.Instance.VerifyPermission(RuleManagement.Utility.DefinedData.FeatureType.FileManager, request.ClientCusid, request.ClientDeviceID);
+            if (checkResult != RuleManagement.Utility.DefinedData.RuleResult.Success)
+            {
+                return FileManagerResult.PermissionDenied;
+            }
+            return RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(path), right, request.ClientCusid) ? FileManagerResult.Success : denied;
+        }
 
         #endregion
 

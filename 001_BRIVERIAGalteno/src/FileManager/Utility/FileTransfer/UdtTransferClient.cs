@@ -256,7 +256,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             {
                 cancelToken.ThrowIfCancellationRequested();
                 var countRead = await fStream.ReadAsync(buffer, 0, buffer.Length, cancelToken);
-                var wrapData = WrapData(symBlob, buffer, countRead);
+                var wrapData = P2pDataFrame.WrapData(symBlob, buffer, countRead);
                 totalSent += (worker.Send(wrapData, 0, wrapData.Length));
             }
 
@@ -273,7 +273,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     countRcv = worker.Receive(buff, 0, buff.Length);
                     mStream.Write(buff, 0, countRcv);
-                    unwrapData = UnwrapDataFromStream(mStream, symBlob, ref processingState, ref nextRequiredSize);
+                    unwrapData = P2pDataFrame.UnwrapDataFromStream(mStream, symBlob, ref processingState, ref nextRequiredSize);
                 } while (unwrapData == null);
 
                 var result = Encoding.UTF8.GetString(unwrapData);
@@ -305,7 +305,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     totalDataRcv += countRcv;
 
                     await mStream.WriteAsync(buffer, 0, countRcv, cancelToken);
-                    var unwrapData = UnwrapDataFromStream(mStream, symBlob, ref processingState, ref nextRequiredSize);
+                    var unwrapData = P2pDataFrame.UnwrapDataFromStream(mStream, symBlob, ref processingState, ref nextRequiredSize);
 
                     if (unwrapData != null)
                     {
@@ -427,67 +427,6 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             {
                 throw new Exception($"Failed to download thumbnail and get result code [{(FileManagerResult)p2pDownResp.Result}].");
             }
-        }
-
-        private byte[] WrapData(byte[] symBlob, byte[] data, int count)
-        {
-            var encData = P2pTransSecurityHelper.Encrypt(symBlob, data, count);
-
-            var ret = new byte[4 + encData.Length];
-            BitConverter.GetBytes(encData.Length).CopyTo(ret, 0);
-            encData.CopyTo(ret, 4);
-            return ret;
-        }
-
-        private byte[] UnwrapDataFromStream(MemoryStream mStream, byte[] symBlob, ref int processingState, ref int nextRequiredSize)
-        {
-            byte[] ret = null;
-
-            //0: Receiving Header
-            //1: Receiving Data
-
-            mStream.Position = 0;
-
-            while ((mStream.Length - mStream.Position) >= nextRequiredSize)
-            {
-                if (processingState == 0)
-                {
-                    var hBytes = new byte[4];
-                    mStream.Read(hBytes, 0, hBytes.Length);
-                    nextRequiredSize = BitConverter.ToInt32(hBytes, 0);
-                    if (nextRequiredSize < 0)
-                    {
-                        throw new InvalidDataException($"Invalid block length [{nextRequiredSize}].");
-                    }
-                    processingState = 1;
-                }
-                else
-                {
-                    var encData = new byte[nextRequiredSize];
-                    mStream.Read(encData, 0, encData.Length);
-                    var decData = P2pTransSecurityHelper.Decrypt(symBlob, encData, encData.Length);
-
-                    if (ret == null)
-                    {
-                        ret = decData;
-                    }
-                    else
-                    {
-                        ret = ret.Concat(decData);
-                    }
-
-                    nextRequiredSize = 4;
-                    processingState = 0;
-                }
-            }
-
-            //-- Move remain data bytes to begin of the queue 
-            var RemainData = mStream.ToArray().Skip((int)mStream.Position).ToArray();
-            mStream.Flush();
-            mStream.SetLength(0);
-            mStream.Write(RemainData, 0, RemainData.Length);
-
-            return ret;
         }
 
         private bool Verification(Udt.Socket worker, string transferId, byte[] symBlob)
