@@ -35,7 +35,8 @@ namespace BRIVERIA.Galteno.Signaling
             Close(channelId);
 
             var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            udp.Bind(new IPEndPoint(GetLocalAddress(), 0));
+            // The channel listens on this machine's loopback address; peers here are local.
+            udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
             var receiver = new Receiver
             {
                 Udp = udp,
@@ -110,12 +111,6 @@ namespace BRIVERIA.Galteno.Signaling
         public IPEndPoint GetLocalEndPoint(string channelId)
         {
             return _receivers.TryGetValue(channelId, out Receiver receiver) ? (IPEndPoint)receiver.Udp.LocalEndPoint : null;
-        }
-
-        // This machine's first IPv4 address by its host name, else loopback.
-        private static IPAddress GetLocalAddress()
-        {
-            return Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;
         }
 
         private static SecureString ToSecureString(string value)
