@@ -109,21 +109,126 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         }
 
         #region FileManager
-        private byte[] Navigate(RpcRequest request) => throw new NotImplementedException();
+        private byte[] Navigate(RpcRequest request)
+        {
+            var content = (NavigateRequest)request.Content;
+            // The empty path lists the drives, which no rule covers: the account only needs the
+            // feature.
+            bool permitted = string.IsNullOrEmpty(content.DirPath)
+                ? IsPermitted(request, FileManagerRights.Navigate)
+                : IsPermitted(request, FileManagerRights.Navigate, content.DirPath);
+            if (!permitted)
+            {
+                return RpcResponse.Pack(request.Type, new NavigateResult() { Result = (int)FileManagerResult.PermissionDenied });
+            }
+            FileManagerResult result = FileMgmtHelper.GetItemsInDirectory(content.DirPath, content.Order, content.Limit, content.Offset, out PathItemsContainer container, request.ClientCusid);
+            return RpcResponse.Pack(request.Type, new NavigateResult() { Result = (int)result, Container = container });
+        }
 
-        private byte[] Move(RpcRequest request) => throw new NotImplementedException();
+        private byte[] Move(RpcRequest request)
+        {
+            var content = (MoveRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Modify, content.ItemPaths) || !IsPermitted(request, FileManagerRights.Add, content.DirPath))
+            {
+                return RpcResponse.Pack(request.Type, (int)FileManagerResult.PermissionDenied);
+            }
+            return RpcResponse.Pack(request.Type, (int)FileMgmtHelper.MoveItemsToDirectory(content.ItemPaths, content.DirPath, request.ClientCusid));
+        }
 
-        private byte[] Copy(RpcRequest request) => throw new NotImplementedException();
+        private byte[] Copy(RpcRequest request)
+        {
+            var content = (CopyRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Get, content.ItemPaths) || !IsPermitted(request, FileManagerRights.Add, content.DirPath))
+            {
+                return RpcResponse.Pack(request.Type, (int)FileManagerResult.PermissionDenied);
+            }
+            return RpcResponse.Pack(request.Type, (int)FileMgmtHelper.CopyItemsToDirectory(content.ItemPaths, content.DirPath));
+        }
 
-        private byte[] Rename(RpcRequest request) => throw new NotImplementedException();
+        private byte[] Rename(RpcRequest request)
+        {
+            var content = (RenameRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Modify, content.ItemPath))
+            {
+                return RpcResponse.Pack(request.Type, (int)FileManagerResult.PermissionDenied);
+            }
+            return RpcResponse.Pack(request.Type, (int)FileMgmtHelper.RenameItem(content.ItemPath, content.NewName, request.ClientCusid));
+        }
 
-        private byte[] NewFolder(RpcRequest request) => throw new NotImplementedException();
+        private byte[] NewFolder(RpcRequest request)
+        {
+            var content = (CreateFolderRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Add, content.DirPath))
+            {
+                return RpcResponse.Pack(request.Type, (int)FileManagerResult.PermissionDenied);
+            }
+            return RpcResponse.Pack(request.Type, (int)FileMgmtHelper.CreateFolderToDirectory(content.FolderName, content.DirPath));
+        }
 
-        private Task<byte[]> Upload(RpcRequest request) => throw new NotImplementedException();
+        private async Task<byte[]> Upload(RpcRequest request)
+        {
+            var content = (UploadRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Add, content.DirPath))
+            {
+                return RpcResponse.Pack(request.Type, (int)FileManagerResult.PermissionDenied);
+            }
+            using (var fileStream = new MemoryStream(content.FileData ?? new byte[0]))
+            {
+                return RpcResponse.Pack(request.Type, (int)await FileMgmtHelper.AddFileToDirectory(content.FileName, content.DirPath, fileStream));
+            }
+        }
 
-        private byte[] Download(RpcRequest request) => throw new NotImplementedException();
+        /// <summary>
+        /// The content is the file's bytes for one item, a zip of the items for several. A
+        /// request that fails is answered with the 4 bytes of its FileManagerResult (little-endian).
+        /// </summary>
+        private byte[] Download(RpcRequest request)
+        {
+            var content = (DownloadRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Get, content.ItemPaths))
+            {
+                return RpcResponse.Pack(request.Type, BitConverter.GetBytes((int)FileManagerResult.PermissionDenied));
+            }
+            using (var packStream = new MemoryStream())
+            {
+                FileManagerResult result = FileMgmtHelper.PackItemsIntoFileBinary(content.ItemPaths, packStream, out long packSize);
+                LogDebug($"Download() -> [{result}], {packSize} bytes.");
+                return RpcResponse.Pack(request.Type, result == FileManagerResult.Success ? packStream.ToArray() : BitConverter.GetBytes((int)result));
+            }
+        }
 
-        private byte[] Thumbnail(RpcRequest request) => throw new NotImplementedException();
+        private byte[] Thumbnail(RpcRequest request)
+        {
+            var content = (ThumbsRequest)request.Content;
+            if (!IsPermitted(request, FileManagerRights.Get, content.Paths))
+            {
+                return RpcResponse.Pack(request.Type, new ThumbsResponse() { Result = (int)FileManagerResult.PermissionDenied });
+            }
+            ThumbnailHelper.CreateThumbnails(content.Paths, content.Dimension, out ThumbsResponse thumbs);
+            return RpcResponse.Pack(request.Type, thumbs);
+        }
+
+        /// <summary>
+        /// Whether the request's account may use the file manager and has the right on every path
+        /// (no paths: only the feature is checked).
+        /// </summary>
+        private bool IsPermitted(RpcRequest request, FileManagerRights right, params string[] paths)
+        {
+            if (RuleManager.Instance.VerifyPermission(DefinedData.FeatureType.FileManager, request.ClientCusid, request.ClientDeviceID) != DefinedData.RuleResult.Success)
+            {
+                LogDebug($"IsPermitted() -> [{request.ClientCusid}] may not use the file manager.");
+                return false;
+            }
+            foreach (string path in paths ?? new string[0])
+            {
+                if (!RuleManager.Instance.CheckFMRightsByCusid(path, right, request.ClientCusid))
+                {
+                    LogDebug($"IsPermitted() -> [{request.ClientCusid}] has no right [{right}] on [{path}].");
+                    return false;
+                }
+            }
+            return true;
+        }
         #endregion
 
         #region P2P

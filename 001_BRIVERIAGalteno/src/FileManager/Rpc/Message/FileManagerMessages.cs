@@ -97,6 +97,31 @@ namespace BRIVERIA.Galteno.FileManager.Rpc.Message
     {
         [ProtoMember(1)]
         public int Result { get; set; }
+
+        /// <summary>
+        /// One item for each requested path, in the order of the request.
+        /// </summary>
+        [ProtoMember(2)]
+        public ThumbItem[] Thumbs { get; set; }
+    }
+
+    [ProtoContract]
+    public class ThumbItem
+    {
+        [ProtoMember(1)]
+        public string Path { get; set; }
+
+        /// <summary>
+        /// The FileManagerResult of this path; Data is set only on Success.
+        /// </summary>
+        [ProtoMember(2)]
+        public int Result { get; set; }
+
+        /// <summary>
+        /// The thumbnail as a JPEG image.
+        /// </summary>
+        [ProtoMember(3)]
+        public byte[] Data { get; set; }
     }
     #endregion
 }
