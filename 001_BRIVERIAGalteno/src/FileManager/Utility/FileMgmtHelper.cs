@@ -34,9 +34,9 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 bool itemFound = true;
                 foreach (string itemPath in itemPaths)
                 {
-                    // Separators and spaces are trimmed from both ends, so a leading "\" is
-                    // removed as well as a trailing one.
-                    string srcPath = itemPath.Trim('\\', '/', ' ');
+                    // Trailing separators and spaces are trimmed. A leading separator is kept:
+                    // under Mono it starts every absolute path.
+                    string srcPath = itemPath.TrimStart(' ').TrimEnd('\\', '/', ' ');
                     string dstPath = Path.Combine(dirPath, Path.GetFileName(srcPath));
                     // When the item already sits in the destination folder, source and destination
                     // are equal, so no "(n)" suffix is added. Without this, moving "C:\d\a.txt"
@@ -139,7 +139,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 bool itemFound = true;
                 foreach (string itemPath in itemPaths)
                 {
-                    string srcPath = itemPath.Trim('\\', '/', ' ');
+                    string srcPath = itemPath.TrimStart(' ').TrimEnd('\\', '/', ' ');
                     // Copies always get a unique name. Copying "a.txt" into its own folder
                     // produces "a (0).txt". Rules are not carried over to the copy.
                     string dstPath = UpdatePathIfAlreadyExist(Path.Combine(dirPath, Path.GetFileName(srcPath)));
@@ -619,8 +619,9 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 while (Directory.Exists(correctPath))
                 {
                     // Folder names get the suffix at the end, for example "C:\d\x" becomes "C:\d\x
-                    // (0)". Trimming also removes any leading or trailing separator.
-                    correctPath = string.Format("{0} ({1})", path.Trim('\\', '/', ' '), counter++);
+                    // (0)". Trimming also removes any trailing separator; a leading one starts
+                    // an absolute path under Mono and is kept.
+                    correctPath = string.Format("{0} ({1})", path.TrimStart(' ').TrimEnd('\\', '/', ' '), counter++);
                 }
                 return correctPath;
             }
