@@ -24,7 +24,7 @@ namespace Galteno.Tests
     {
         private const int AllRights = (int)(FileManagerRights.Navigate | FileManagerRights.Get | FileManagerRights.Add | FileManagerRights.Modify);
         private readonly string _root = Path.Combine(Path.GetTempPath(), "fm" + Guid.NewGuid().ToString("N"));
-        private readonly string _cusid;
+        private const string Owner = "fmtest-owner", Reader = "fmtest-reader", Navigator = "fmtest-navigator";
 
         public FileManagerTests()
         {
@@ -38,27 +38,29 @@ namespace Galteno.Tests
                 File.WriteAllBytes(P(name), Enumerable.Repeat((byte)name[0], size).ToArray());
                 File.SetLastWriteTime(P(name), t.AddDays(day));
             }
-            _cusid = Grant(_root, AllRights);
+            Grant(Owner, AllRights);
         }
 
         public void Dispose()
         {
+            foreach (string cusid in new[] { Owner, Reader, Navigator })
+            {
+                RuleManager.Instance.RemoveFMRuleByCusid(_root, cusid);
+            }
             Directory.Delete(_root, true);
         }
 
         private string P(string name) => Path.Combine(_root, name);
 
-        private static string Grant(string path, int rights)
+        private void Grant(string cusid, int rights)
         {
-            string cusid = "fmtest-" + Guid.NewGuid();
-            RuleManager.Instance.AddOrUpdateFMRuleByCusid(path, rights, true, cusid);
-            return cusid;
+            RuleManager.Instance.AddOrUpdateFMRuleByCusid(_root, rights, true, cusid);
         }
 
         private object Send<T>(T content, string cusid = null)
         {
             var response = new OnPremiseTargetResponse();
-            var request = new OnPremiseTargetRequest { Url = "FileManager", Stream = new MemoryStream(RpcRequest.Pack(content, cusid ?? _cusid, "dev")) };
+            var request = new OnPremiseTargetRequest { Url = "FileManager", Stream = new MemoryStream(RpcRequest.Pack(content, cusid ?? Owner, "dev")) };
             new FileManagerHandler().ProcessRequest(request, response, CancellationToken.None, null).Wait();
             return RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
         }
@@ -73,9 +75,9 @@ namespace Galteno.Tests
             connector.RegisterOnPremiseTarget("FileManager", typeof(FileManagerHandler));
             byte[] Call(byte[] body) => ((MemoryStream)connector.ProcessAsync(new OnPremiseTargetRequest { Url = "FileManager", Stream = new MemoryStream(body) }).Result.Stream).ToArray();
 
-            var upload = RpcResponse.Unpack(Call(RpcRequest.Pack(new UploadRequest { FileName = "new.txt", DirPath = P("d"), FileData = new byte[] { 7, 8 } }, _cusid, "dev")));
+            var upload = RpcResponse.Unpack(Call(RpcRequest.Pack(new UploadRequest { FileName = "new.txt", DirPath = P("d"), FileData = new byte[] { 7, 8 } }, Owner, "dev")));
             Assert.Equal(0, (int)upload.Content);
-            var listing = (NavigateResult)RpcResponse.Unpack(Call(RpcRequest.Pack(new NavigateRequest { DirPath = P("d") }, _cusid, "dev"))).Content;
+            var listing = (NavigateResult)RpcResponse.Unpack(Call(RpcRequest.Pack(new NavigateRequest { DirPath = P("d") }, Owner, "dev"))).Content;
             Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(listing.Container.PathItems.Single(i => i.Name == "new.txt").AbsolutePath));
         }
 
@@ -115,14 +117,14 @@ namespace Galteno.Tests
         [Fact]
         public void RefusesAccountsWithoutRuleOrRight()
         {
-            Assert.Equal(1, ((NavigateResult)Send(new NavigateRequest { DirPath = _root }, "fmtest-none-" + Guid.NewGuid())).Result);
-            string reader = Grant(_root, (int)(FileManagerRights.Navigate | FileManagerRights.Get));
-            Assert.Equal(1, (int)Send(new UploadRequest { FileName = "x", DirPath = _root, FileData = new byte[1] }, reader));
-            Assert.Equal(1, (int)Send(new MoveRequest { ItemPaths = new[] { P("a.log") }, DirPath = P("d") }, reader));
-            Assert.Equal(1, (int)Send(new RenameRequest { ItemPath = P("a.log"), NewName = "z" }, reader));
-            string navigator = Grant(_root, (int)FileManagerRights.Navigate);
-            Assert.Equal(BitConverter.GetBytes(1), (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("a.log") } }, navigator));
-            Assert.Equal(1, ((ThumbsResponse)Send(new ThumbsRequest { Paths = new[] { P("a.log") }, Dimension = 8 }, navigator)).Result);
+            Assert.Equal(1, ((NavigateResult)Send(new NavigateRequest { DirPath = _root }, "fmtest-none")).Result);
+            Grant(Reader, (int)(FileManagerRights.Navigate | FileManagerRights.Get));
+            Assert.Equal(1, (int)Send(new UploadRequest { FileName = "x", DirPath = _root, FileData = new byte[1] }, Reader));
+            Assert.Equal(1, (int)Send(new MoveRequest { ItemPaths = new[] { P("a.log") }, DirPath = P("d") }, Reader));
+            Assert.Equal(1, (int)Send(new RenameRequest { ItemPath = P("a.log"), NewName = "z" }, Reader));
+            Grant(Navigator, (int)FileManagerRights.Navigate);
+            Assert.Equal(BitConverter.GetBytes(1), (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("a.log") } }, Navigator));
+            Assert.Equal(1, ((ThumbsResponse)Send(new ThumbsRequest { Paths = new[] { P("a.log") }, Dimension = 8 }, Navigator)).Result);
             Assert.Equal("a.log b.txt c.bin d", string.Join(" ", Directory.GetFileSystemEntries(_root).Select(Path.GetFileName).OrderBy(n => n)));
         }
 
