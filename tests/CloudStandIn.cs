@@ -13,6 +13,24 @@ using Xunit;
 namespace Galteno.Tests
 {
     /// <summary>
+    /// The tests that share Core.Instance; the cloud stand-in stops when they are done.
+    /// </summary>
+    [CollectionDefinition("Core")]
+    public class CoreCollection : ICollectionFixture<CoreCollection.CloudStopper>
+    {
+        public class CloudStopper : IDisposable
+        {
+            public void Dispose()
+            {
+                if (CloudStandIn.Started)
+                {
+                    CloudStandIn.Stop();
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Starts the cloud stand-in (stubs/RelayServer) once for the test run on a free loopback port
     /// and registers Core.Instance with it as the provider.
     /// </summary>
@@ -22,7 +40,17 @@ namespace Galteno.Tests
 
         private static readonly Lazy<Uri> LazyUrl = new Lazy<Uri>(Start);
 
+        private static Process _process;
+
         public static Uri Url => LazyUrl.Value;
+
+        public static bool Started => LazyUrl.IsValueCreated;
+
+        public static void Stop()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
 
         public static string RepoRoot => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
@@ -54,15 +82,12 @@ namespace Galteno.Tests
         {
             int port = FreePort();
             string server = Path.Combine(RepoRoot, "stubs", "RelayServer", "bin", "Debug", "net10.0", "RelayServer.dll");
-            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" --urls http://127.0.0.1:{port}")
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" --urls http://127.0.0.1:{port}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
             });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                try { process.Kill(); } catch (Exception) { }
-            };
             for (int i = 0; i < 300; i++)
             {
                 try

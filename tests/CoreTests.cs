@@ -14,6 +14,7 @@ using Xunit;
 
 namespace Galteno.Tests
 {
+    [Collection("Core")]
     public class CoreTests
     {
         private static string DataFolder => KnownFolders.GetPath(KnownFolder.ProgramData) + "\\BRIVERIA\\BRIVERIA System Control Interface\\LinktoMyBRIVERIA";

@@ -1,11 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -61,77 +59,32 @@ namespace Galteno.Tests
         [Fact]
         public async Task StreamingTargetRegistersFileAndStartsServerWithCloudCertificateAndBinding()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "netsh")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
             string bindings = Path.Combine(_folder, "netsh-sslcert");
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "netsh") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudStandIn.RepoRoot, "stubs", "netsh") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("NETSH_SSLCERT_FILE", bindings);
+            CloudStandIn.Register();
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var cloud = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "RelayServer", "bin", "Debug", "net10.0", "RelayServer.dll")}\" --urls http://127.0.0.1:{port}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
-            try
-            {
-                cloud.OutputDataReceived += (s, e) => { };
-                cloud.BeginOutputReadLine();
-                for (int i = 0; i < 300 && !await Connects(port); i++)
-                {
-                    await Task.Delay(100);
-                }
-                Core.Instance.UpdateServerUrl($"http://127.0.0.1:{port}/");
-                Assert.Equal(0, Core.Instance.RegisterCommand("provider", "provider@localhost", "ticket", "Galteno", "StreamingTests"));
+            string path = Path.Combine(_folder, "clip.mp4");
+            File.WriteAllBytes(path, _data);
+            var request = new OnPremiseTargetRequest { Url = "Streaming", HttpHeaders = new System.Collections.Generic.Dictionary<string, string>(), Stream = new MemoryStream(Encoding.UTF8.GetBytes(path)) };
+            var response = new OnPremiseTargetResponse();
+            await new StreamingProcHandler().ProcessRequest(request, response, CancellationToken.None, null);
 
-                string path = Path.Combine(_folder, "clip.mp4");
-                File.WriteAllBytes(path, _data);
-                var request = new OnPremiseTargetRequest { Url = "Streaming", HttpHeaders = new System.Collections.Generic.Dictionary<string, string>(), Stream = new MemoryStream(Encoding.UTF8.GetBytes(path)) };
-                var response = new OnPremiseTargetResponse();
-                await new StreamingProcHandler().ProcessRequest(request, response, CancellationToken.None, null);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            JObject answer = JObject.Parse(new StreamReader(response.Stream).ReadToEnd());
+            string id = (string)answer["Id"];
+            Assert.Equal(path, Core.Instance.StreamingList[id]);
+            Assert.Equal(Core.Instance.StreamingServerPort, (int)answer["Port"]);
 
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                JObject answer = JObject.Parse(new StreamReader(response.Stream).ReadToEnd());
-                string id = (string)answer["Id"];
-                Assert.Equal(path, Core.Instance.StreamingList[id]);
-                Assert.Equal(Core.Instance.StreamingServerPort, (int)answer["Port"]);
+            // netsh bound the port to the certificate the cloud sent, which is in the machine store.
+            string[] binding = File.ReadAllLines(bindings).Single().Split(' ');
+            Assert.Equal($"127.0.0.1:{answer["Port"]}", binding[0]);
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            Assert.NotEmpty(store.Certificates.Find(X509FindType.FindByThumbprint, binding[1], false));
+            store.Close();
 
-                // netsh bound the port to the certificate the cloud sent, which is in the machine store.
-                string[] binding = File.ReadAllLines(bindings).Single().Split(' ');
-                Assert.Equal($"127.0.0.1:{answer["Port"]}", binding[0]);
-                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadOnly);
-                Assert.NotEmpty(store.Certificates.Find(X509FindType.FindByThumbprint, binding[1], false));
-                store.Close();
-
-                Assert.Equal(_data, await (await PlayAsync(id)).Content.ReadAsByteArrayAsync());
-            }
-            finally
-            {
-                cloud.Kill();
-            }
-        }
-
-        private static async Task<bool> Connects(int port)
-        {
-            using (var client = new TcpClient())
-            {
-                try
-                {
-                    await client.ConnectAsync(IPAddress.Loopback, port);
-                    return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }
+            Assert.Equal(_data, await (await PlayAsync(id)).Content.ReadAsByteArrayAsync());
         }
 
         [Theory]
