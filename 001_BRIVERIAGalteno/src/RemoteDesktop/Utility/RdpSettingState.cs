@@ -1,0 +1,9 @@
+namespace BRIVERIA.Galteno.RemoteDesktop.Utility
+{
+    public enum RdpSettingState
+    {
+        Ready = 0,
+        NotAllowed,
+        ChannelFailed,
+    }
+}
