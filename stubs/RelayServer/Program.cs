@@ -88,6 +88,82 @@ app.Map("/relay/{**path}", async (HttpContext context, string path) =>
     await context.Response.Body.WriteAsync(frame.AsMemory(4 + headerLength));
 });
 
+// Remote desktop websockets: the provider's socket (subprotocol "RdpRelay") sends a set_websocket
+// text naming its target, the client's ticket; the client connects to /rconn_{its ticket}. The two
+// are paired by that ticket, whichever comes first, and binary messages are relayed both ways.
+var rdpSlots = new ConcurrentDictionary<string, (WebSocket Socket, TaskCompletionSource<WebSocket> Peer)>();
+
+app.Map("/rconn_{ticket}", async (HttpContext context, string ticket) =>
+{
+    if (!context.WebSockets.IsWebSocketRequest)
+    {
+        context.Response.StatusCode = 400;
+        return;
+    }
+    bool provider = context.WebSockets.WebSocketRequestedProtocols.Contains("RdpRelay");
+    var socket = await context.WebSockets.AcceptWebSocketAsync(provider ? "RdpRelay" : null);
+    var buffer = new byte[64 * 1024];
+    string key = ticket;
+    if (provider)
+    {
+        var first = await socket.ReceiveAsync(buffer, CancellationToken.None);
+        key = (string)JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, first.Count))["target"];
+    }
+    var mine = (Socket: socket, Peer: new TaskCompletionSource<WebSocket>(TaskCreationOptions.RunContinuationsAsynchronously));
+    WebSocket peer;
+    while (true)
+    {
+        if (rdpSlots.TryAdd(key, mine))
+        {
+            peer = await mine.Peer.Task;
+            break;
+        }
+        if (rdpSlots.TryRemove(key, out var other))
+        {
+            other.Peer.SetResult(socket);
+            peer = other.Socket;
+            break;
+        }
+    }
+    try
+    {
+        while (true)
+        {
+            using var message = new MemoryStream();
+            ValueWebSocketReceiveResult result;
+            do
+            {
+                result = await socket.ReceiveAsync(buffer.AsMemory(), CancellationToken.None);
+                message.Write(buffer, 0, result.Count);
+            } while (!result.EndOfMessage);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                break;
+            }
+            if (result.MessageType == WebSocketMessageType.Binary)
+            {
+                await peer.SendAsync(message.ToArray(), WebSocketMessageType.Binary, true, CancellationToken.None);
+            }
+        }
+    }
+    catch (Exception)
+    {
+        // Either side went away.
+    }
+    // Each side ends its own close handshake and starts the peer's.
+    foreach (var side in new[] { socket, peer })
+    {
+        try
+        {
+            await side.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Closed", CancellationToken.None);
+        }
+        catch (Exception)
+        {
+            // Already closed.
+        }
+    }
+});
+
 // ZA commands: the answer is a ProtocolResult (ReturnCode 0 is success).
 app.MapPost("/za/{command}", (string command) =>
 {
