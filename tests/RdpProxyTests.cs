@@ -1,0 +1,226 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.FileManager.Rpc;
+using BRIVERIA.Galteno.RemoteDesktop.InProcService;
+using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
+using BRIVERIA.Galteno.RemoteDesktop.Utility;
+using Microsoft.Win32;
+using Thinktecture.Relay.OnPremiseConnector;
+using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
+using Xunit;
+
+namespace Galteno.Tests
+{
+    /// <summary>
+    /// The RDP service on 3389 is a device: a plain TCP echo on 127.0.0.1:3389 stands in for it.
+    /// </summary>
+    public sealed class RdpEchoFixture : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 3389);
+
+        public RdpEchoFixture()
+        {
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client = await _listener.AcceptTcpClientAsync();
+                    _ = Task.Run(() => client.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Close()));
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+        }
+    }
+
+    [Collection("Core")]
+    public class RdpProxyTests : IClassFixture<RdpEchoFixture>
+    {
+        private static readonly byte[] Hello = Encoding.UTF8.GetBytes("hello rdp");
+
+        private static void SetLoginAllowed(bool allowed)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Terminal Server"))
+            {
+                key.SetValue("fDenyTSConnections", allowed ? 0 : 1);
+            }
+        }
+
+        private static async Task<byte[]> ProcessAsync(byte[] body)
+        {
+            var connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "test", "ticket", TimeSpan.FromMinutes(1));
+            connector.RegisterOnPremiseTarget("Rdp", typeof(RdpProxyHandler));
+            var response = await connector.ProcessAsync(new OnPremiseTargetRequest { Url = "Rdp", Stream = new MemoryStream(body) });
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            using (var answer = new MemoryStream())
+            {
+                await response.Stream.CopyToAsync(answer);
+                return answer.ToArray();
+            }
+        }
+
+        private static int ResultOf(byte[] answer)
+        {
+            object content = RpcResponse.Unpack(answer).Content;
+            return (int)content.GetType().GetProperty("Result").GetValue(content);
+        }
+
+        private static async Task<byte[]> EchoAsync(Stream stream)
+        {
+            await stream.WriteAsync(Hello, 0, Hello.Length);
+            byte[] back = new byte[Hello.Length];
+            for (int read = 0; read < back.Length;)
+            {
+                int count = await stream.ReadAsync(back, read, back.Length - read);
+                Assert.True(count > 0, "closed before the echo");
+                read += count;
+            }
+            return back;
+        }
+
+        [Fact]
+        public async Task EmptyBodyAnswersTestText()
+        {
+            Assert.Equal("Test InProcHandler [RdpProxyHandler]", Encoding.UTF8.GetString(await ProcessAsync(new byte[0])));
+        }
+
+        [Fact]
+        public async Task StartRelayProxyRelaysWebSocketToRdpPort()
+        {
+            SetLoginAllowed(true);
+            int port = FreePort();
+            string dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/RelayServer/bin/Debug/net10.0/RelayServer.dll"));
+            using (Process cloud = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                cloud.BeginOutputReadLine();
+                try
+                {
+                    WaitListening(port);
+                    string server = $"http://127.0.0.1:{port}/";
+                    Core.Instance.UpdateServerUrl(server);
+                    Assert.Equal(0, Core.Instance.RegisterCommand("provider", "provider@localhost", "ticket", "RdpTest", "tests"));
+
+                    string clientTicket = "client" + Guid.NewGuid().ToString("N");
+                    byte[] request = RpcRequest.Pack(new StartRelayProxyRequest { Ticket = clientTicket }, "provider", "device");
+                    byte[] answer;
+                    using (var http = new HttpClient())
+                    {
+                        var posted = await http.PostAsync(server + "relay/Rdp", new ByteArrayContent(request));
+                        answer = await posted.Content.ReadAsByteArrayAsync();
+                    }
+                    var started = (StartRelayProxyResponse)RpcResponse.Unpack(answer).Content;
+                    Assert.Equal((int)RdpSettingState.Ready, started.Result);
+                    Assert.False(string.IsNullOrEmpty(started.Ticket));
+                    Assert.Equal(1, Core.Instance.RdpRelayCount);
+
+                    using (var client = new ClientWebSocket())
+                    {
+                        var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
+                        await client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/rconn_{clientTicket}"), timeout);
+                        await client.SendAsync(new ArraySegment<byte>(Hello), WebSocketMessageType.Binary, true, timeout);
+                        byte[] back = new byte[100];
+                        var received = await client.ReceiveAsync(new ArraySegment<byte>(back), timeout);
+                        Assert.Equal(WebSocketMessageType.Binary, received.MessageType);
+                        Assert.Equal("hello rdp", Encoding.UTF8.GetString(back, 0, received.Count));
+
+                        // The client leaving ends the session on this PC.
+                        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", timeout);
+                    }
+                    for (int i = 0; i < 50 && Core.Instance.RdpRelayCount != 0; i++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    Assert.Equal(0, Core.Instance.RdpRelayCount);
+                }
+                finally
+                {
+                    cloud.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public async Task StartRequestsAnswerNotAllowedWhenLoginIsDenied()
+        {
+            SetLoginAllowed(false);
+            try
+            {
+                byte[][] requests =
+                {
+                    RpcRequest.Pack(new StartRelayProxyRequest { Ticket = "client" }, "provider", "device"),
+                    RpcRequest.Pack(new StartP2pProxyRequest { TaskId = "task", ChannelId = "channel", Blob = new byte[16], LinkName = "link" }, "provider", "device"),
+                    RpcRequest.Pack(new StartTcpProxyRequest { ChannelId = "channel", LinkName = "link" }, "provider", "device"),
+                };
+                foreach (byte[] request in requests)
+                {
+                    Assert.Equal((int)RdpSettingState.NotAllowed, ResultOf(await ProcessAsync(request)));
+                }
+            }
+            finally
+            {
+                SetLoginAllowed(true);
+            }
+        }
+
+        [Fact]
+        public async Task TcpProxyForwardsToRdpPortUntilStopTcpProxy()
+        {
+            // StartTcpProxy takes the address from SignalingReceiverManager; here the server is started as it would start it.
+            RdpTcpProxyServer server = RdpTcpProxyServer.Instance;
+            Assert.True(server.Start(IPAddress.Loopback, 0, "link", 3389));
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, server.ListeningPort);
+                Assert.Equal(Hello, await EchoAsync(client.GetStream()));
+
+                byte[] answer = await ProcessAsync(RpcRequest.Pack(new StopTcpProxyRequest { LinkName = "link" }, "provider", "device"));
+                Assert.Equal(0, ResultOf(answer));
+                Assert.True(server.IsStopped);
+                client.ReceiveTimeout = 5000;
+                Assert.Equal(0, client.GetStream().Read(new byte[10], 0, 10));
+            }
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, server.ListeningPort));
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void WaitListening(int port)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    using (var probe = new TcpClient())
+                    {
+                        probe.Connect(IPAddress.Loopback, port);
+                        return;
+                    }
+                }
+                catch (SocketException) when (i < 200)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
