@@ -92,6 +92,7 @@ app.Map("/relay/{**path}", async (HttpContext context, string path) =>
 // text naming its target, the client's ticket; the client connects to /rconn_{its ticket}. The two
 // are paired by that ticket, whichever comes first, and binary messages are relayed both ways.
 var rdpSlots = new ConcurrentDictionary<string, (WebSocket Socket, TaskCompletionSource<WebSocket> Peer)>();
+var stopping = app.Lifetime.ApplicationStopping;
 
 app.Map("/rconn_{ticket}", async (HttpContext context, string ticket) =>
 {
@@ -106,7 +107,7 @@ app.Map("/rconn_{ticket}", async (HttpContext context, string ticket) =>
     string key = ticket;
     if (provider)
     {
-        var first = await socket.ReceiveAsync(buffer, CancellationToken.None);
+        var first = await socket.ReceiveAsync(buffer, stopping);
         key = (string)JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, first.Count))["target"];
     }
     var mine = (Socket: socket, Peer: new TaskCompletionSource<WebSocket>(TaskCreationOptions.RunContinuationsAsynchronously));
@@ -115,7 +116,7 @@ app.Map("/rconn_{ticket}", async (HttpContext context, string ticket) =>
     {
         if (rdpSlots.TryAdd(key, mine))
         {
-            peer = await mine.Peer.Task;
+            peer = await mine.Peer.Task.WaitAsync(stopping);
             break;
         }
         if (rdpSlots.TryRemove(key, out var other))
@@ -133,7 +134,7 @@ app.Map("/rconn_{ticket}", async (HttpContext context, string ticket) =>
             ValueWebSocketReceiveResult result;
             do
             {
-                result = await socket.ReceiveAsync(buffer.AsMemory(), CancellationToken.None);
+                result = await socket.ReceiveAsync(buffer.AsMemory(), stopping);
                 message.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
             if (result.MessageType == WebSocketMessageType.Close)
