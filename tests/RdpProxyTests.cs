@@ -10,9 +10,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
 using BRIVERIA.Galteno.FileManager.Rpc;
+using BRIVERIA.Galteno.P2pTransfer;
 using BRIVERIA.Galteno.RemoteDesktop.InProcService;
 using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
+using BRIVERIA.Galteno.Signaling;
 using Microsoft.Win32;
 using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
@@ -101,55 +103,41 @@ namespace Galteno.Tests
         public async Task StartRelayProxyRelaysWebSocketToRdpPort()
         {
             SetLoginAllowed(true);
-            int port = FreePort();
-            string dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/RelayServer/bin/Debug/net10.0/RelayServer.dll"));
-            using (Process cloud = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true }))
+            CloudStandIn.Register();
+            string server = CloudStandIn.Url.AbsoluteUri;
+            int port = CloudStandIn.Url.Port;
+
+            string clientTicket = "client" + Guid.NewGuid().ToString("N");
+            byte[] request = RpcRequest.Pack(new StartRelayProxyRequest { Ticket = clientTicket }, "provider", "device");
+            byte[] answer;
+            using (var http = new HttpClient())
             {
-                cloud.BeginOutputReadLine();
-                try
-                {
-                    WaitListening(port);
-                    string server = $"http://127.0.0.1:{port}/";
-                    Core.Instance.UpdateServerUrl(server);
-                    Assert.Equal(0, Core.Instance.RegisterCommand("provider", "provider@localhost", "ticket", "RdpTest", "tests"));
-
-                    string clientTicket = "client" + Guid.NewGuid().ToString("N");
-                    byte[] request = RpcRequest.Pack(new StartRelayProxyRequest { Ticket = clientTicket }, "provider", "device");
-                    byte[] answer;
-                    using (var http = new HttpClient())
-                    {
-                        var posted = await http.PostAsync(server + "relay/Rdp", new ByteArrayContent(request));
-                        answer = await posted.Content.ReadAsByteArrayAsync();
-                    }
-                    var started = (StartRelayProxyResponse)RpcResponse.Unpack(answer).Content;
-                    Assert.Equal((int)RdpSettingState.Ready, started.Result);
-                    Assert.False(string.IsNullOrEmpty(started.Ticket));
-                    Assert.Equal(1, Core.Instance.RdpRelayCount);
-
-                    using (var client = new ClientWebSocket())
-                    {
-                        var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
-                        await client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/rconn_{clientTicket}"), timeout);
-                        await client.SendAsync(new ArraySegment<byte>(Hello), WebSocketMessageType.Binary, true, timeout);
-                        byte[] back = new byte[100];
-                        var received = await client.ReceiveAsync(new ArraySegment<byte>(back), timeout);
-                        Assert.Equal(WebSocketMessageType.Binary, received.MessageType);
-                        Assert.Equal("hello rdp", Encoding.UTF8.GetString(back, 0, received.Count));
-
-                        // The client leaving ends the session on this PC.
-                        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", timeout);
-                    }
-                    for (int i = 0; i < 50 && Core.Instance.RdpRelayCount != 0; i++)
-                    {
-                        Thread.Sleep(100);
-                    }
-                    Assert.Equal(0, Core.Instance.RdpRelayCount);
-                }
-                finally
-                {
-                    cloud.Kill();
-                }
+                var posted = await http.PostAsync(server + "relay/Rdp", new ByteArrayContent(request));
+                answer = await posted.Content.ReadAsByteArrayAsync();
             }
+            var started = (StartRelayProxyResponse)RpcResponse.Unpack(answer).Content;
+            Assert.Equal((int)RdpSettingState.Ready, started.Result);
+            Assert.False(string.IsNullOrEmpty(started.Ticket));
+            Assert.Equal(1, Core.Instance.RdpRelayCount);
+
+            using (var client = new ClientWebSocket())
+            {
+                var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
+                await client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/rconn_{clientTicket}"), timeout);
+                await client.SendAsync(new ArraySegment<byte>(Hello), WebSocketMessageType.Binary, true, timeout);
+                byte[] back = new byte[100];
+                var received = await client.ReceiveAsync(new ArraySegment<byte>(back), timeout);
+                Assert.Equal(WebSocketMessageType.Binary, received.MessageType);
+                Assert.Equal("hello rdp", Encoding.UTF8.GetString(back, 0, received.Count));
+
+                // The client leaving ends the session on this PC.
+                await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", timeout);
+            }
+            for (int i = 0; i < 50 && Core.Instance.RdpRelayCount != 0; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(0, Core.Instance.RdpRelayCount);
         }
 
         [Fact]
@@ -176,51 +164,73 @@ namespace Galteno.Tests
         }
 
         [Fact]
-        public async Task TcpProxyForwardsToRdpPortUntilStopTcpProxy()
+        public async Task StartTcpProxyForwardsToRdpPortUntilStopTcpProxy()
         {
-            // StartTcpProxy takes the address from SignalingReceiverManager; here the server is started as it would start it.
-            RdpTcpProxyServer server = RdpTcpProxyServer.Instance;
-            Assert.True(server.Start(IPAddress.Loopback, 0, "link", 3389));
-            using (var client = new TcpClient())
+            SetLoginAllowed(true);
+            string channelId = Guid.NewGuid().ToString();
+            IPEndPoint channel = OpenChannel(channelId, "token", "secret");
+            try
             {
-                client.Connect(IPAddress.Loopback, server.ListeningPort);
-                Assert.Equal(Hello, await EchoAsync(client.GetStream()));
-
-                byte[] answer = await ProcessAsync(RpcRequest.Pack(new StopTcpProxyRequest { LinkName = "link" }, "provider", "device"));
-                Assert.Equal(0, ResultOf(answer));
-                Assert.True(server.IsStopped);
-                client.ReceiveTimeout = 5000;
-                Assert.Equal(0, client.GetStream().Read(new byte[10], 0, 10));
-            }
-            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, server.ListeningPort));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static void WaitListening(int port)
-        {
-            for (int i = 0; ; i++)
-            {
-                try
+                var started = (StartTcpProxyResponse)RpcResponse.Unpack(await ProcessAsync(RpcRequest.Pack(new StartTcpProxyRequest { ChannelId = channelId, LinkName = "link" }, "provider", "device"))).Content;
+                Assert.Equal((int)RdpSettingState.Ready, started.Result);
+                using (var client = new TcpClient())
                 {
-                    using (var probe = new TcpClient())
+                    client.Connect(channel.Address, started.Port);
+                    Assert.Equal(Hello, await EchoAsync(client.GetStream()));
+
+                    byte[] answer = await ProcessAsync(RpcRequest.Pack(new StopTcpProxyRequest { LinkName = "link" }, "provider", "device"));
+                    Assert.Equal(0, ResultOf(answer));
+                    Assert.True(RdpTcpProxyServer.Instance.IsStopped);
+                    client.ReceiveTimeout = 5000;
+                    Assert.Equal(0, client.GetStream().Read(new byte[10], 0, 10));
+                }
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(channel.Address, started.Port));
+            }
+            finally
+            {
+                SignalingReceiverManager.Instance.Close(channelId);
+            }
+        }
+
+        [Fact]
+        public async Task StartP2pProxyPumpsVerifiedWorkerToRdpPort()
+        {
+            SetLoginAllowed(true);
+            string channelId = Guid.NewGuid().ToString(), taskId = Guid.NewGuid().ToString();
+            byte[] blob = Guid.NewGuid().ToByteArray();
+            IPEndPoint channel = OpenChannel(channelId, "token", "secret");
+            try
+            {
+                byte[] request = RpcRequest.Pack(new StartP2pProxyRequest { TaskId = taskId, ChannelId = channelId, Blob = blob, LinkName = "link" }, "provider", "device");
+                Assert.Equal((int)RdpSettingState.Ready, ResultOf(await ProcessAsync(request)));
+                using (var worker = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream))
+                {
+                    worker.Connect(channel);
+                    byte[] hello = Encoding.UTF8.GetBytes("token" + taskId);
+                    worker.Send(P2pTransSecurityHelper.Encrypt(Encoding.UTF8.GetBytes("secret"), hello, hello.Length));
+                    byte[] ack = new byte[48];
+                    int count = worker.Receive(ack, 0, ack.Length);
+                    Assert.Equal(taskId, Encoding.UTF8.GetString(P2pTransSecurityHelper.Decrypt(blob, ack, count)));
+
+                    worker.Send(Hello);
+                    byte[] back = new byte[Hello.Length];
+                    for (int read = 0; read < back.Length; read += count)
                     {
-                        probe.Connect(IPAddress.Loopback, port);
-                        return;
+                        count = worker.Receive(back, read, back.Length - read);
+                        Assert.True(count > 0, "closed before the echo");
                     }
-                }
-                catch (SocketException) when (i < 200)
-                {
-                    Thread.Sleep(100);
+                    Assert.Equal(Hello, back);
                 }
             }
+            finally
+            {
+                SignalingReceiverManager.Instance.Close(channelId);
+            }
+        }
+
+        private static IPEndPoint OpenChannel(string channelId, string token, string secret)
+        {
+            return SignalingReceiverManager.Instance.Open(channelId, token, secret);
         }
     }
 }
