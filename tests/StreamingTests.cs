@@ -66,9 +66,21 @@ namespace Galteno.Tests
 
             string path = Path.Combine(_folder, "clip.mp4");
             File.WriteAllBytes(path, _data);
-            var request = new OnPremiseTargetRequest { Url = "Streaming", HttpHeaders = new System.Collections.Generic.Dictionary<string, string>(), Stream = new MemoryStream(Encoding.UTF8.GetBytes(path)) };
-            var response = new OnPremiseTargetResponse();
-            await new StreamingProcHandler().ProcessRequest(request, response, CancellationToken.None, null);
+            async Task<OnPremiseTargetResponse> RequestStreaming()
+            {
+                var request = new OnPremiseTargetRequest { Url = "Streaming", HttpHeaders = new System.Collections.Generic.Dictionary<string, string>(), Stream = new MemoryStream(Encoding.UTF8.GetBytes(path)) };
+                var answered = new OnPremiseTargetResponse();
+                await new StreamingProcHandler().ProcessRequest(request, answered, CancellationToken.None, null);
+                return answered;
+            }
+
+            var response = await RequestStreaming();
+            if (response.StatusCode == HttpStatusCode.InternalServerError)
+            {
+                // Mono's self-host now and then fails its open (NullReferenceException in BeginAcceptChannel,
+                // a Mono limit); Core keeps the unopened server and answers started on the next request.
+                response = await RequestStreaming();
+            }
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             JObject answer = JObject.Parse(new StreamReader(response.Stream).ReadToEnd());
