@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -214,20 +215,27 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         /// </summary>
         private bool IsPermitted(RpcRequest request, FileManagerRights right, params string[] paths)
         {
+            string[] checkedPaths = (paths == null || paths.Length == 0) ? new string[] { null } : paths;
+            return checkedPaths.All(path => CheckRights(request, path, right, FileManagerResult.PermissionDenied) == FileManagerResult.Success);
+        }
+
+        /// <summary>
+        /// PermissionDenied when the account may not use the file manager, else the given result when
+        /// it lacks the right on the path (none to check when null).
+        /// </summary>
+        private FileManagerResult CheckRights(RpcRequest request, string path, FileManagerRights right, FileManagerResult denied)
+        {
             if (RuleManager.Instance.VerifyPermission(DefinedData.FeatureType.FileManager, request.ClientCusid, request.ClientDeviceID) != DefinedData.RuleResult.Success)
             {
-                LogDebug($"IsPermitted() -> [{request.ClientCusid}] may not use the file manager.");
-                return false;
+                LogDebug($"CheckRights() -> [{request.ClientCusid}] may not use the file manager.");
+                return FileManagerResult.PermissionDenied;
             }
-            foreach (string path in paths ?? new string[0])
+            if (path != null && !RuleManager.Instance.CheckFMRightsByCusid(path, right, request.ClientCusid))
             {
-                if (!RuleManager.Instance.CheckFMRightsByCusid(path, right, request.ClientCusid))
-                {
-                    LogDebug($"IsPermitted() -> [{request.ClientCusid}] has no right [{right}] on [{path}].");
-                    return false;
-                }
+                LogDebug($"CheckRights() -> [{request.ClientCusid}] has no right [{right}] on [{path}].");
+                return denied;
             }
-            return true;
+            return FileManagerResult.Success;
         }
         #endregion
 
@@ -237,7 +245,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         {
             var req = request.Content as P2pDownloadRequest;
             var resp = new P2pDownloadResponse();
-            var result = P2pCheckRights(request, req.ItemPath, FileManagerRights.Get, FileManagerResult.AccessDenied);
+            var result = CheckRights(request, req.ItemPath, FileManagerRights.Get, FileManagerResult.AccessDenied);
             if (result == FileManagerResult.Success)
             {
                 if (!File.Exists(req.ItemPath))
@@ -279,7 +287,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
             {
                 foreach (var path in req.Paths)
                 {
-                    result = P2pCheckRights(request, path, FileManagerRights.Get, FileManagerResult.AccessDenied);
+                    result = CheckRights(request, path, FileManagerRights.Get, FileManagerResult.AccessDenied);
                     if (result != FileManagerResult.Success)
                     {
                         break;
@@ -317,7 +325,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         private FileManagerResult P2pRegisterReceiving(RpcRequest request, P2pFileReceivingTask task, string tempFilePath)
         {
             string dirPath = Path.GetDirectoryName(tempFilePath);
-            var result = P2pCheckRights(request, dirPath, FileManagerRights.Add, FileManagerResult.PermissionDenied);
+            var result = CheckRights(request, dirPath, FileManagerRights.Add, FileManagerResult.PermissionDenied);
             if (result == FileManagerResult.Success)
             {
                 if (!Directory.Exists(dirPath))
@@ -333,17 +341,6 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
             return result;
         }
 
-        // PermissionDenied when the account may not use the file manager, else the given result when it lacks the right on the path.
-        private FileManagerResult P2pCheckRights(RpcRequest request, string path, FileManagerRights right, FileManagerResult denied)
-        {
-            var checkResult = RuleManager.Instance.VerifyPermission(RuleManagement.Utility.DefinedData.FeatureType.FileManager, request.ClientCusid, request.ClientDeviceID);
-            if (checkResult != RuleManagement.Utility.DefinedData.RuleResult.Success)
-            {
-                return FileManagerResult.PermissionDenied;
-            }
-            return RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(path), right, request.ClientCusid) ? FileManagerResult.Success : denied;
-        }
-
         #endregion
 
         #region Sync
@@ -351,7 +348,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         private byte[] SyncRootsQuery(RpcRequest request)
         {
             var response = new Sync.Rpc.Message.SyncRootsQueryResponse();
-            response.Result = (int)CheckSyncPermission(request, null, FileManagerRights.None);
+            response.Result = (int)CheckRights(request, null, FileManagerRights.None, FileManagerResult.AccessDenied);
             if (response.Result == (int)FileManagerResult.Success)
             {
                 response.Roots = Sync.Core.SyncEngine.Instance.QueryRoots();
@@ -363,7 +360,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         {
             var content = (Sync.Rpc.Message.SyncRootAddRequest)request.Content;
             var response = new Sync.Rpc.Message.SyncRootAddResponse();
-            response.Result = (int)CheckSyncPermission(request, content.LocalPath, FileManagerRights.Modify);
+            response.Result = (int)CheckRights(request, content.LocalPath, FileManagerRights.Modify, FileManagerResult.AccessDenied);
             if (response.Result == (int)FileManagerResult.Success)
             {
                 response.Result = (int)Sync.Core.SyncEngine.Instance.AddRoot(content.LocalPath, out string rootId);
@@ -388,7 +385,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         {
             var content = (Sync.Rpc.Message.SyncRootUpdateRequest)request.Content;
             var response = new Sync.Rpc.Message.SyncRootUpdateResponse();
-            response.Result = (int)CheckSyncPermission(request, content.LocalPath, FileManagerRights.Modify);
+            response.Result = (int)CheckRights(request, content.LocalPath, FileManagerRights.Modify, FileManagerResult.AccessDenied);
             if (response.Result == (int)FileManagerResult.Success)
             {
                 response.Result = (int)Sync.Core.SyncEngine.Instance.UpdateRoot(content.RootId, content.LocalPath);
@@ -447,27 +444,11 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         }
 
         /// <summary>
-        /// The file manager's permission for the client, then its right on the path (none to check when null).
-        /// </summary>
-        private FileManagerResult CheckSyncPermission(RpcRequest request, string path, FileManagerRights right)
-        {
-            if (RuleManager.Instance.VerifyPermission(DefinedData.FeatureType.FileManager, request.ClientCusid, request.ClientDeviceID) != DefinedData.RuleResult.Success)
-            {
-                return FileManagerResult.PermissionDenied;
-            }
-            if (path != null && !RuleManager.Instance.CheckFMRightsByCusid(path, right, request.ClientCusid))
-            {
-                return FileManagerResult.AccessDenied;
-            }
-            return FileManagerResult.Success;
-        }
-
-        /// <summary>
-        /// CheckSyncPermission on the root's folder; TargetItemNotFound for an unknown root.
+        /// CheckRights on the root's folder; TargetItemNotFound for an unknown root.
         /// </summary>
         private FileManagerResult CheckSyncRootPermission(RpcRequest request, string rootId, FileManagerRights right)
         {
-            FileManagerResult result = CheckSyncPermission(request, null, right);
+            FileManagerResult result = CheckRights(request, null, right, FileManagerResult.AccessDenied);
             if (result != FileManagerResult.Success)
             {
                 return result;
@@ -476,7 +457,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
             {
                 return FileManagerResult.TargetItemNotFound;
             }
-            return CheckSyncPermission(request, root.LocalPath, right);
+            return CheckRights(request, root.LocalPath, right, FileManagerResult.AccessDenied);
         }
 
         #endregion
