@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -31,12 +30,8 @@ namespace Galteno.Tests
             _connector.RegisterOnPremiseTarget("upload", typeof(FileTransferHandler));
             if (string.IsNullOrEmpty(Core.Instance.Cusid))
             {
-                // The provider's cusid is stored by RegisterCommand; no cloud listens here, so it only fails to connect.
-                var port = new TcpListener(IPAddress.Loopback, 0);
-                port.Start();
-                Core.Instance.UpdateServerUrl($"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/");
-                port.Stop();
-                Core.Instance.RegisterCommand("provider-" + Guid.NewGuid(), "p@localhost", "ticket", "test", "tests");
+                // RegisterCommand stores the provider's cusid.
+                CloudStandIn.Register();
             }
             Core.Instance.SetNotificationInterface((id, content) =>
             {
