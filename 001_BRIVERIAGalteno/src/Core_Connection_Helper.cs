@@ -59,6 +59,11 @@ namespace BRIVERIA.Galteno
         #endregion
 
         /// <summary>
+        /// The cloud base URL in use: the default, the dbg_server setting or the last UpdateServerUrl.
+        /// </summary>
+        public string ServerUrl => current_serverURL;
+
+        /// <summary>
         /// Stores the account values, creates the relay connector for the server URL, registers the
         /// on-premise targets and connects. Returns 0 on success.
         /// </summary>

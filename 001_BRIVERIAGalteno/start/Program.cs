@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 namespace BRIVERIA.Galteno.Start
 {
     /// <summary>
-    /// Starts Galteno: logs to the console, registers with the cloud at the server URL and serves
-    /// relayed requests until stopped.
+    /// Starts Galteno: logs to the console, registers with the cloud at the server URL (without --server,
+    /// the dbg_server setting when set, else the default) and serves relayed requests until stopped.
     /// Usage: Galteno.Start.exe [--server URL] [--cusid ID] [--email ADDRESS] [--ticket TICKET] [--name SYMBOLIC_NAME]
     /// </summary>
     class Program
@@ -18,7 +18,12 @@ namespace BRIVERIA.Galteno.Start
             Trace.Listeners.Add(new ConsoleTraceListener());
             Trace.AutoFlush = true;
 
-            string server = Option(args, "--server", Constants.zA_default_baseUrl.AbsoluteUri);
+            // Mono's Web API self-host holds a pool worker for every receive it keeps pending (100 a
+            // processor, Mono's default maximum), so the maximum is doubled to leave workers for the rest.
+            ThreadPool.GetMaxThreads(out int workers, out int completionPorts);
+            ThreadPool.SetMaxThreads(workers * 2, completionPorts);
+
+            string server = Option(args, "--server", null);
 
             Core core = Core.Instance;
             core.SetNotificationInterface((eventId, content) =>
@@ -28,16 +33,19 @@ namespace BRIVERIA.Galteno.Start
             });
             core.mappingRequestEvent += (s, e) => PrintHostRequest("Mapping request", e as HostRequestEventArgs);
             core.pairDeviceRequestEvent += (s, e) => PrintHostRequest("Pair device request", e as HostRequestEventArgs);
-            core.UpdateServerUrl(server);
+            if (server != null)
+            {
+                core.UpdateServerUrl(server);
+            }
 
             int result = core.RegisterCommand(Option(args, "--cusid", "provider"), Option(args, "--email", "provider@localhost"), Option(args, "--ticket", "ticket"), Option(args, "--name", "Galteno"), "Galteno.Start");
             if (result != 0)
             {
-                Console.Error.WriteLine($"Registration at [{server}] failed: {result}");
+                Console.Error.WriteLine($"Registration at [{core.ServerUrl}] failed: {result}");
                 return 1;
             }
 
-            Console.WriteLine($"Serving relayed requests from [{server}]; stop with Ctrl+C.");
+            Console.WriteLine($"Serving relayed requests from [{core.ServerUrl}]; stop with Ctrl+C.");
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
