@@ -3,8 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using BRIVERIA.Galteno;
+using Thinktecture.Relay.OnPremiseConnector;
 using Xunit;
 
 // Core.Instance, its configuration and the files under ProgramData are shared by all tests.
@@ -61,6 +63,17 @@ namespace Galteno.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>
+        /// A connector that is never connected, with the targets Core registers (its own
+        /// SetupOnPremiseTarget): a test hands it requests as the relay would.
+        /// </summary>
+        public static RelayServerConnector CoreTargets()
+        {
+            var connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "test", "ticket", TimeSpan.FromMinutes(1));
+            typeof(Core).GetMethod("SetupOnPremiseTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Core.Instance, new object[] { connector });
+            return connector;
         }
 
         /// <summary>

@@ -10,7 +10,6 @@ using BRIVERIA.Galteno.FileManager.Rpc;
 using BRIVERIA.Galteno.FileManager.Rpc.Message;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.RuleManagement.Utility;
-using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
 using Xunit;
 using R = BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult;
@@ -71,8 +70,7 @@ namespace Galteno.Tests
         [Fact]
         public void UploadThenNavigateThroughRelayTarget()
         {
-            var connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "link", "ticket", TimeSpan.FromSeconds(30));
-            connector.RegisterOnPremiseTarget("FileManager", typeof(FileManagerHandler));
+            var connector = CloudStandIn.CoreTargets();
             byte[] Call(byte[] body) => ((MemoryStream)connector.ProcessAsync(new OnPremiseTargetRequest { Url = "FileManager", Stream = new MemoryStream(body) }).Result.Stream).ToArray();
 
             var upload = RpcResponse.Unpack(Call(RpcRequest.Pack(new UploadRequest { FileName = "new.txt", DirPath = P("d"), FileData = new byte[] { 7, 8 } }, Owner, "dev")));

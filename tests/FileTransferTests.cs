@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
-using BRIVERIA.Galteno.FileManager.InprocService;
 using BRIVERIA.Galteno.RuleManagement.Utility;
 using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
@@ -20,14 +19,12 @@ namespace Galteno.Tests
     public class FileTransferTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        private readonly RelayServerConnector _connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "test", "test", TimeSpan.FromSeconds(30));
+        private readonly RelayServerConnector _connector = CloudStandIn.CoreTargets();
         private readonly List<string> _notifications = new List<string>();
 
         public FileTransferTests()
         {
             Directory.CreateDirectory(Path.Combine(_dir, "sub"));
-            _connector.RegisterOnPremiseTarget("download", typeof(FileTransferHandler));
-            _connector.RegisterOnPremiseTarget("upload", typeof(FileTransferHandler));
             if (string.IsNullOrEmpty(Core.Instance.Cusid))
             {
                 // RegisterCommand stores the provider's cusid.

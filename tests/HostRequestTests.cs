@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
-using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
 using Xunit;
 
@@ -15,12 +13,9 @@ namespace Galteno.Tests
     [Collection("Core")]
     public class HostRequestTests
     {
-        // A connector with the targets Core registers (its own SetupOnPremiseTarget), never connected.
         private static async Task<IOnPremiseTargetResponse> ProcessAsync(string url, string body)
         {
-            var connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "test", "ticket", TimeSpan.FromSeconds(30));
-            typeof(Core).GetMethod("SetupOnPremiseTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Core.Instance, new object[] { connector });
-            return await connector.ProcessAsync(new OnPremiseTargetRequest
+            return await CloudStandIn.CoreTargets().ProcessAsync(new OnPremiseTargetRequest
             {
                 Url = url,
                 HttpHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "deviceID", "phone-1" } },

@@ -11,12 +11,10 @@ using System.Threading.Tasks;
 using BRIVERIA.Galteno;
 using BRIVERIA.Galteno.FileManager.Rpc;
 using BRIVERIA.Galteno.P2pTransfer;
-using BRIVERIA.Galteno.RemoteDesktop.InProcService;
 using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
 using BRIVERIA.Galteno.Signaling;
 using Microsoft.Win32;
-using Thinktecture.Relay.OnPremiseConnector;
 using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
 using Xunit;
 
@@ -63,9 +61,7 @@ namespace Galteno.Tests
 
         private static async Task<byte[]> ProcessAsync(byte[] body)
         {
-            var connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "test", "ticket", TimeSpan.FromMinutes(1));
-            connector.RegisterOnPremiseTarget("Rdp", typeof(RdpProxyHandler));
-            var response = await connector.ProcessAsync(new OnPremiseTargetRequest { Url = "Rdp", Stream = new MemoryStream(body) });
+            var response = await CloudStandIn.CoreTargets().ProcessAsync(new OnPremiseTargetRequest { Url = "Rdp", Stream = new MemoryStream(body) });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             using (var answer = new MemoryStream())
             {

@@ -6,8 +6,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using BRIVERIA.Galteno;
-using BRIVERIA.Galteno.FileManager.InProcService;
-using BRIVERIA.Galteno.FileManager.InprocService;
 using BRIVERIA.Galteno.FileManager.Rpc;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.RuleManagement.Utility;
@@ -25,16 +23,12 @@ namespace Galteno.Tests
         // A client account the provider gave every right on the test folder.
         private readonly string _cusid = "sync-test-client";
         private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        private readonly RelayServerConnector _connector = new RelayServerConnector(new Uri("http://127.0.0.1:1/"), "test", "", TimeSpan.FromSeconds(30));
+        private readonly RelayServerConnector _connector = CloudStandIn.CoreTargets();
 
         public SyncTests()
         {
-            _ = Core.Instance; // Core's constructor opens the configuration the rules and roots are kept in.
             Directory.CreateDirectory(_dir);
             RuleManager.Instance.AddOrUpdateFMRuleByCusid(_dir, 15, true, _cusid);
-            _connector.RegisterOnPremiseTarget("FileManager", typeof(FileManagerHandler));
-            _connector.RegisterOnPremiseTarget("upload", typeof(FileTransferHandler));
-            _connector.RegisterOnPremiseTarget("download", typeof(FileTransferHandler));
         }
 
         public void Dispose()
