@@ -90,7 +90,8 @@ namespace Galteno.Tests
             Assert.Equal("failed", gone.Response.HttpHeaders["QRCode"]);
         }
 
-        // Rules of another account: on the file's grandparent, on its parent, on the file itself.
+        // Rules of another account: on the file's grandparent, on its parent, on the file itself; the
+        // QR-code routes are checked as the others.
         [Theory]
         [InlineData(null, 0, false, "200")]
         [InlineData("", 0, false, "403 1")]
@@ -99,6 +100,8 @@ namespace Galteno.Tests
         [InlineData("sub/b.txt", (int)FileManagerRights.Navigate, false, "403 1")]
         [InlineData("sub", (int)(FileManagerRights.Get | FileManagerRights.Add), false, "upload 200")]
         [InlineData("sub", (int)FileManagerRights.Get, false, "upload 403 2")]
+        [InlineData("", 0, false, "qrdownload 403 1")]
+        [InlineData("sub", (int)FileManagerRights.Get, false, "qrupload 403 2")]
         public async Task RulesDecideWhatAnotherAccountMayGetAndAdd(string rulePath, int rights, bool applyToSubdirectory, string expected)
         {
             string path = File("sub/b.txt", 10);
@@ -110,15 +113,16 @@ namespace Galteno.Tests
             }
             try
             {
-                var result = expected.StartsWith("upload")
-                    ? await Send("upload/file", new byte[3], who.Concat(new[] { "tofolder", Path.Combine(_dir, "sub"), "tempname", "t.tmp" }).ToArray())
-                    : await Send("download/file", null, who.Concat(new[] { "fromfile", path }).ToArray());
-                string actual = ((int)result.Response.StatusCode).ToString();
+                string route = char.IsDigit(expected[0]) ? "download" : expected.Split(' ')[0];
+                string url = route == "qrdownload" ? "download/qrcodefile" : route == "qrupload" ? "upload/qrcodefile" : route + "/file";
+                var result = await Send(url, route.EndsWith("upload") ? new byte[3] : null,
+                    who.Concat(new[] { "fromfile", path, "downloadfile", path, "tofolder", Path.Combine(_dir, "sub"), "tempname", "t.tmp", "filesize", "3" }).ToArray());
+                string actual = (route == "download" ? "" : route + " ") + ((int)result.Response.StatusCode).ToString();
                 if (result.Response.HttpHeaders.TryGetValue("FM-Result", out string fmResult))
                 {
                     actual += " " + fmResult;
                 }
-                Assert.Equal(expected.Replace("upload ", ""), actual);
+                Assert.Equal(expected, actual);
             }
             finally
             {
@@ -162,6 +166,11 @@ namespace Galteno.Tests
             var result = await Send("upload/qrcodefile", body, "tofolder", _dir, "filesize", body.Length.ToString());
             Assert.Equal("Upload success", Encoding.UTF8.GetString(result.Body));
             Assert.Equal(data, System.IO.File.ReadAllBytes(Path.Combine(_dir, "q.bin")));
+
+            // A body cut short saves nothing and leaves no temp file behind.
+            var cut = await Send("upload/qrcodefile", body.Take(1000).ToArray(), "tofolder", _dir, "filesize", body.Length.ToString());
+            Assert.Equal(HttpStatusCode.ExpectationFailed, cut.Response.StatusCode);
+            Assert.Equal(new[] { "q.bin", "src.bin" }, Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         // A missing file, a checksum that does not match, a name that cannot be made.

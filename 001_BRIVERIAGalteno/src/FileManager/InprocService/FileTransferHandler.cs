@@ -5,6 +5,7 @@ using BRIVERIA.Galteno.Sync.Core;
 using BRIVERIA.Galteno.Sync.DataType;
 using BRIVERIA.Galteno.Sync.Protocol;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -25,7 +26,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 {
     class FileTransferHandler : GaltenoLog, IOnPremiseInProcHandler
     {
-        private static Dictionary<string, string> _checksumList = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> _checksumList = new ConcurrentDictionary<string, string>();
         public FileTransferHandler()
         {
         }
@@ -57,6 +58,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                     string FilePathWithName = GetHeader(request, "downloadfile");
                     LogDebug($" FilePathwithName : {FilePathWithName}");
+                    if (!CheckQRcodeRights(request, response, FilePathWithName, FileManagerRights.Get, FileTransferResult.RuleFail))
+                    {
+                        return;
+                    }
                     if (!System.IO.File.Exists(FilePathWithName))
                     {
                         LogDebug("File Not Exists");
@@ -205,7 +210,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             {
                                 LogDebug("Get checksum from list");
                                 customMsg.Content = new StringContent(m_Value);
-                                _checksumList.Remove(FilePath);
+                                _checksumList.TryRemove(FilePath, out _);
                             }
                             else
                             {
@@ -276,13 +281,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                 {
                                     var checkSumValue = await CheckSum(checksumdataStream, cancellationToken);
                                     //先移除原值再重新导入新值
-                                    if (_checksumList.ContainsKey(FilePath))
-                                    {
-                                        _checksumList.Remove(FilePath);
-                                    }
+                                    _checksumList.TryRemove(FilePath, out _);
                                     if (checkSumValue != String.Empty)
                                     {
-                                        _checksumList.Add(FilePath, checkSumValue);
+                                        _checksumList[FilePath] = checkSumValue;
                                     }
                                 }
                             }, cancellationToken);
@@ -307,6 +309,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 if (request.Url.Split('/')[1].Equals("qrcodefile"))
                 {
                     LogDebug("Get in qrcodefile");
+                    if (!CheckQRcodeRights(request, response, HttpUtility.UrlDecode(GetHeader(request, "tofolder"), System.Text.Encoding.UTF8), FileManagerRights.Add, FileTransferResult.AccessRejected))
+                    {
+                        return;
+                    }
 
                     bool isSucess = await QRcodeUploadFile(request, cancellationToken);
                     //跳出QRcodeUploadFile
@@ -394,8 +400,8 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 {
                     // dest dir file path (destination)
                     string toFilePath = GetHeader(request, "tofolder");
-                    // source file path (original)
-                    string tempFilePath = GetHeader(request, "tempname");
+                    // temp file name in the destination folder (its name alone, so it stays in the folder)
+                    string tempFilePath = Path.GetFileName(GetHeader(request, "tempname"));
 
                     string targetDirPath = HttpUtility.UrlDecode(toFilePath, System.Text.Encoding.UTF8);
 
@@ -500,7 +506,11 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                         //Create a file to "upload" folder/dir and write the stream into it
                         case "file":
-                            await UploadFile(request, cancellationToken);
+                            if (!await UploadFile(request, cancellationToken))
+                            {
+                                response.StatusCode = HttpStatusCode.ExpectationFailed;
+                                break;
+                            }
                             LogDebug("Get into upload/file");
                             string m_CheckSum = string.Empty;
                             var fstream = System.IO.File.Open(tempFilePath2, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
@@ -588,6 +598,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                 response.HttpHeaders = m_Message2.Headers.Union(m_Message2.Content.Headers).ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
                                 response.Stream = await m_Message2.Content.ReadAsStreamAsync().ConfigureAwait(false);
                             }
+                            else
+                            {
+                                response.StatusCode = HttpStatusCode.ExpectationFailed;
+                            }
                             break;
                         case "rename":
                             break;
@@ -604,6 +618,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
         private async Task Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
         {
             string filename = HttpUtility.UrlDecode(encodeFileName, System.Text.Encoding.UTF8);
+            if (Path.GetFileName(filename) != filename)
+            {
+                throw new ArgumentException($"[{filename}] is not a file name.");
+            }
             string newFilePathName = targetDirPath + "\\" + filename;
             int id = 0;
             while (System.IO.File.Exists(newFilePathName))
@@ -639,7 +657,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     break;
                                 }
                                 else
-                                    offset += md5.TransformBlock(buffer, 0, buffer.Length, buffer, 0);
+                                    offset += md5.TransformBlock(buffer, 0, len, buffer, 0);
                             }
                             return BitConverter.ToString(md5.Hash).Replace("-", "");
                         }
@@ -664,7 +682,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
             try
             {
                 string toFilePath = GetHeader(request, "tofolder");
-                string tempFilePath = GetHeader(request, "tempname");
+                string tempFilePath = Path.GetFileName(GetHeader(request, "tempname"));
                 string targetDirPath = HttpUtility.UrlDecode(toFilePath, System.Text.Encoding.UTF8);
                 if (targetDirPath == "userdefault")
                 {
@@ -798,7 +816,8 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                     string[] nameSplit = strPrintHeader[1].Split('"');
 
-                    string filename = nameSplit[1];
+                    // The name alone, so the file stays in the folder.
+                    string filename = Path.GetFileName(nameSplit[1]);
 
                     LogDebug($"Start rename to {filename}");
                     //see if the filename used
@@ -812,6 +831,11 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     File.Move(tempPathAllName, newFilePathName);
 
                 }
+                else
+                {
+                    File.Delete(tempPathAllName);
+                    return false;
+                }
                 return true;
             }
             catch (Exception ex)
@@ -819,6 +843,31 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 LogWarning("[QRcodeUploadFile] write stream function exception", ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The rights check of the other routes for the QR-code routes: the account (the provider's
+        /// when no selfcusid is sent) must pass VerifyPermission and hold the right on the path; else
+        /// 403 with the FM-Result header is answered and false returned.
+        /// </summary>
+        private bool CheckQRcodeRights(IOnPremiseTargetRequest request, IOnPremiseTargetResponse response, string path, FileManagerRights right, FileTransferResult rejected)
+        {
+            if (!request.HttpHeaders.TryGetValue("selfcusid", out string selfCusid))
+            {
+                selfCusid = Core.Instance.Cusid;
+            }
+            request.HttpHeaders.TryGetValue("deviceID", out string deviceId);
+
+            FileTransferResult result = RuleManager.Instance.VerifyPermission(FeatureType.FileManager, selfCusid, deviceId) != RuleResult.Success ? FileTransferResult.RuleFail
+                : RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(path), right, selfCusid) ? FileTransferResult.Success : rejected;
+            if (result != FileTransferResult.Success)
+            {
+                LogCritical($"FileTransferHandler.CheckQRcodeRights() --> Access denied [{result}] to [{path}].");
+                response.StatusCode = HttpStatusCode.Forbidden;
+                response.HttpHeaders = new Dictionary<string, string> { { "FM-Result", ((int)result).ToString() } };
+                return false;
+            }
+            return true;
         }
 
         private string GetHeader(IOnPremiseTargetRequest request, string key)
