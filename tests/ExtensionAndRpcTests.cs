@@ -35,7 +35,7 @@ namespace Galteno.Tests
                 zipStream.Position = 0;
                 using (var archive = new ZipArchive(zipStream, ZipArchiveMode.Read))
                 {
-                    Assert.Equal(new[] { "album/a.txt", "album/inner/b.txt" }, archive.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n));
+                    Assert.Equal(new[] { "album/a.txt", "album/inner/b.txt" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
                     Assert.Equal(2, archive.Entries.Single(e => e.Name == "b.txt").Length);
                 }
             }

@@ -168,6 +168,12 @@ namespace Galteno.Tests
                 Assert.Equal(2, zip.GetEntry("c.bin").Length);
             }
             Assert.Equal(BitConverter.GetBytes((int)R.TargetItemNotFound), (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("none") } }));
+            // One folder is zipped too.
+            File.WriteAllText(Path.Combine(P("d"), "e.txt"), "e");
+            using (var zip = new ZipArchive(new MemoryStream((byte[])Send(new DownloadRequest { ItemPaths = new[] { P("d") } }))))
+            {
+                Assert.Equal("d/e.txt", zip.Entries.Single().FullName);
+            }
         }
 
         [Fact]

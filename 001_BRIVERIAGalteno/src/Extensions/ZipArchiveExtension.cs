@@ -43,7 +43,8 @@ namespace BRIVERIA.Galteno.Extensions
             foreach (var item in files)
             {
                 var _entryName = Path.GetFileName(item);
-                archive.CreateEntryFromAny(item, Path.Combine(entryName, _entryName), level);
+                // Zip entry names separate folders with '/' on every system.
+                archive.CreateEntryFromAny(item, Path.Combine(entryName, _entryName).Replace('\\', '/'), level);
             }
         }
     }

@@ -66,15 +66,14 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                     {
                         Directory.Move(srcPath, finalPath);
 
-                        // Directory rules are looked up and removed under the old path with a
-                        // trailing backslash. The replacement rule is added under the final path
-                        // exactly as it was built.
+                        // Directory rules are looked up, removed and added again with a trailing
+                        // backslash: under the old path, then under the final one.
                         FileManagerRule rule = RuleManager.Instance.GetFMRuleByCusid($"{srcPath}\\", cusid);
                         if (rule != null)
                         {
                             LogDebugStatic(null, classname, $"MoveItemsToDirectory() -> Update directory rule [{srcPath}\\] to [{finalPath}].");
                             RuleManager.Instance.RemoveFMRuleByCusid($"{srcPath}\\", cusid);
-                            RuleManager.Instance.AddOrUpdateFMRuleByCusid(finalPath, rule.Rights, rule.ApplyToSubdirectory, cusid);
+                            RuleManager.Instance.AddOrUpdateFMRuleByCusid($"{finalPath}\\", rule.Rights, rule.ApplyToSubdirectory, cusid);
                         }
                         else
                         {
@@ -544,9 +543,9 @@ namespace BRIVERIA.Galteno.FileManager.Utility
         {
             try
             {
-                // A single item is sent as its raw bytes, not zipped. Two or more items go into a
-                // zip archive.
-                if (itemPaths.Length == 1)
+                // A single file is sent as its raw bytes, not zipped. A single folder, or two or
+                // more items, go into a zip archive.
+                if (itemPaths.Length == 1 && !Directory.Exists(itemPaths[0]))
                 {
                     using (FileStream fileStream = new FileStream(itemPaths[0], FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
