@@ -90,9 +90,11 @@ namespace Galteno.Tests
         }
 
         [Fact]
-        public async Task EmptyBodyAnswersTestText()
+        public async Task EmptyBodyAnswersTestTextAndABodyThatIsNoRequestBadRequest()
         {
             Assert.Equal("Test InProcHandler [RdpProxyHandler]", Encoding.UTF8.GetString(await ProcessAsync(new byte[0])));
+            var response = await CloudStandIn.CoreTargets().ProcessAsync(new OnPremiseTargetRequest { Url = "Rdp", Stream = new MemoryStream(Encoding.UTF8.GetBytes("no request")) });
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         }
 
         [Fact]

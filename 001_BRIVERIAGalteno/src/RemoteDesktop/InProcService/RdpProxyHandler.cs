@@ -27,6 +27,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
             HttpResponseMessage httpResponseMessage = new HttpResponseMessage();
 
             MemoryStream requestMemoryStream;
+            byte[] result;
             using (MemoryStream resultMemoryStream = new MemoryStream())
             {
                 await request.Stream.CopyToAsync(resultMemoryStream);
@@ -39,10 +40,12 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                     return;
                 }
 
-                requestMemoryStream = new MemoryStream(await DoActionForResult(resultMemoryStream.ToArray(), ctx));
+                // null when the request cannot be unpacked or handled: answered as a bad request.
+                result = await DoActionForResult(resultMemoryStream.ToArray(), ctx);
+                requestMemoryStream = new MemoryStream(result ?? new byte[0]);
             }
 
-            response.StatusCode = System.Net.HttpStatusCode.OK;
+            response.StatusCode = result == null ? System.Net.HttpStatusCode.BadRequest : System.Net.HttpStatusCode.OK;
             response.HttpHeaders = new Dictionary<string, string>() { { "X-TTRELAY-RDPPROXY", "On-Premise Target" } };
             response.Stream = requestMemoryStream;
 
@@ -162,7 +165,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                     if (server.IsStopped == true)
                                     {
                                         LogCritical("[StartTcpProxy] Start RdpTcpProxyServer.");
-                                        if (server.Start(IPAddress.Parse(localIp.ToString().Split(':')[0]), 0, startTcpReq.LinkName, 3389))
+                                        if (server.Start(localIp.Address, 0, startTcpReq.LinkName, 3389))
                                         {
                                             listenPort = server.ListeningPort;
                                         }
