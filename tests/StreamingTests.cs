@@ -78,7 +78,7 @@ namespace Galteno.Tests
             if (response.StatusCode == HttpStatusCode.InternalServerError)
             {
                 // Mono's self-host now and then fails its open (NullReferenceException in BeginAcceptChannel,
-                // a Mono limit); Core keeps the unopened server and answers started on the next request.
+                // a Mono limit); Core lets go of the unopened server and opens one again on the next request.
                 response = await RequestStreaming();
             }
 

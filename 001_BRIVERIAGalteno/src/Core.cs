@@ -510,8 +510,8 @@ namespace BRIVERIA.Galteno
 
                             _streamingServer = new System.Web.Http.SelfHost.HttpSelfHostServer(config);
                             // Blocks until the server is open. Any exception here falls into the
-                            // catch below and returns false, leaving _streamingServer set to the
-                            // unopened instance.
+                            // catch below, which lets go of the unopened server and returns false,
+                            // so the next call starts one again.
                             _streamingServer.OpenAsync().Wait();
                             LogCritical($"[StartStreamingServer] Start Streaming Server: {StreamingServerPort}");
                             return true;
@@ -531,6 +531,7 @@ namespace BRIVERIA.Galteno
                 catch(Exception ex)
                 {
                     LogCritical("[StartStreamingServer] Start Streaming Server exception: " + ex.ToString());
+                    _streamingServer = null;
                     return false;
                 }
             }
@@ -684,7 +685,7 @@ namespace BRIVERIA.Galteno
         {
             try
             {
-                var p = new System.Diagnostics.Process();
+                using var p = new System.Diagnostics.Process();
 
                 if (isAdd == true)
                 {
@@ -769,7 +770,7 @@ namespace BRIVERIA.Galteno
         {
             try
             {
-                var p = new System.Diagnostics.Process();
+                using var p = new System.Diagnostics.Process();
 
                 // netsh http show sslcert ipport=127.0.0.1:8543
                 string cmd = "http show sslcert ipport=127.0.0.1:{0}";

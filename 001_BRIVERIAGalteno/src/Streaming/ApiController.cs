@@ -141,13 +141,21 @@ namespace BRIVERIA.Galteno.Streaming
 
                 response.StatusCode = HttpStatusCode.PartialContent;
 
-                // Not disposed here; ByteRangeStreamContent takes the stream and disposes it with
-                // the response content.
+                // ByteRangeStreamContent takes the stream and disposes it with the response content;
+                // when it refuses the range, the stream is disposed here.
                 var fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 // ByteRangeStreamContent throws for ranges that lie outside the file; that
                 // exception is caught below and turned into a 500.
-                response.Content = new ByteRangeStreamContent(fileStream, rangeHeader, GetMimeNameFromExt(fileInfo.Extension), readStreamBufferSize);
+                try
+                {
+                    response.Content = new ByteRangeStreamContent(fileStream, rangeHeader, GetMimeNameFromExt(fileInfo.Extension), readStreamBufferSize);
+                }
+                catch
+                {
+                    fileStream.Dispose();
+                    throw;
+                }
 
                 return response;
 
