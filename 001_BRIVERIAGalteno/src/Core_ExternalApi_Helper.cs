@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -67,7 +68,7 @@ namespace BRIVERIA.Galteno
                     {
                         string response_value = output2.Property("response_value").Value.ToString();
                         var ret_result = Int32.TryParse(response_value, out ret);
-                        result = (ret == 0) ? true : false;
+                        result = (ret_result && ret == 0) ? true : false;
                         if (ret_result)
                         {
                             LogInfo($"StopRelayFileTask response_value = {response_value}, result = {result}");
@@ -158,11 +159,14 @@ namespace BRIVERIA.Galteno
                             UInt32 result2 = 0;
                             var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_ZAS_INFO, key.Length, pinnedKeyAddr, ref result2);
 
-                            ver = $"{ BitConverter.ToInt16(key, 0)}.{ BitConverter.ToInt16(key, 2)}.{ BitConverter.ToInt16(key, 4)}.{ BitConverter.ToInt16(key, 6)}";
-                            // The path is UTF-16 text from byte 8. Only 260 bytes are decoded,
-                            // which is at most 130 characters. Trailing NULs of the fixed-size
-                            // field are trimmed.
-                            path = Encoding.Unicode.GetString(key, 8, 260).TrimEnd('\0');
+                            if (ret)
+                            {
+                                ver = $"{ BitConverter.ToInt16(key, 0)}.{ BitConverter.ToInt16(key, 2)}.{ BitConverter.ToInt16(key, 4)}.{ BitConverter.ToInt16(key, 6)}";
+                                // The path is UTF-16 text from byte 8. Only 260 bytes are decoded,
+                                // which is at most 130 characters. Trailing NULs of the fixed-size
+                                // field are trimmed.
+                                path = Encoding.Unicode.GetString(key, 8, 260).TrimEnd('\0');
+                            }
                         }
                         catch(Exception ee)
                         {
@@ -819,10 +823,10 @@ namespace BRIVERIA.Galteno
                     {
                         // The 64-bit registry view is forced, so a 32-bit process still reads the
                         // native hive rather than being redirected.
-                        Microsoft.Win32.RegistryKey key_localmachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                        using Microsoft.Win32.RegistryKey key_localmachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                         if(key_localmachine != null)
                         {
-                            Microsoft.Win32.RegistryKey key_BRIVERIA_Config = key_localmachine.OpenSubKey(@"SOFTWARE\BRIVERIA\Config");
+                            using Microsoft.Win32.RegistryKey key_BRIVERIA_Config = key_localmachine.OpenSubKey(@"SOFTWARE\BRIVERIA\Config");
                             if(key_BRIVERIA_Config != null)
                             {
                                 // A missing value, or a value that is not a string, yields null
@@ -845,12 +849,12 @@ namespace BRIVERIA.Galteno
                     {
                         try
                         {
-                            Microsoft.Win32.RegistryKey key_localmachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                            using Microsoft.Win32.RegistryKey key_localmachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                             if(key_localmachine != null)
                             {
                                 // Second source: the 32-bit registry location, opened explicitly
                                 // through the 64-bit view.
-                                Microsoft.Win32.RegistryKey key_BRIVERIA_Config = key_localmachine.OpenSubKey(@"SOFTWARE\WOW6432Node\BRIVERIA\Config");
+                                using Microsoft.Win32.RegistryKey key_BRIVERIA_Config = key_localmachine.OpenSubKey(@"SOFTWARE\WOW6432Node\BRIVERIA\Config");
                                 if(key_BRIVERIA_Config != null)
                                 {
                                     uuid = (String)key_BRIVERIA_Config.GetValue("RandomUUID") ?? string.Empty;
@@ -934,7 +938,7 @@ namespace BRIVERIA.Galteno
                                 Arguments = "disable"
                             };
 
-                            System.Diagnostics.Process process = System.Diagnostics.Process.Start(intelWiFiProc);
+                            using System.Diagnostics.Process process = System.Diagnostics.Process.Start(intelWiFiProc);
                             process.WaitForExit();
                             // The exit code is logged as 8 hex digits, so -1 appears as
                             // 0xFFFFFFFF.
@@ -961,7 +965,7 @@ namespace BRIVERIA.Galteno
                                 Arguments = "disable"
                             };
 
-                            System.Diagnostics.Process process = System.Diagnostics.Process.Start(intelWiFiProc);
+                            using System.Diagnostics.Process process = System.Diagnostics.Process.Start(intelWiFiProc);
                             process.WaitForExit();
                             LogInfo($"{qualcommWifiWow} = 0x{process.ExitCode.ToString("X8")}");
                         });
@@ -1051,20 +1055,10 @@ namespace BRIVERIA.Galteno
                     }
 
                     // All started tasks are waited on before the finally block closes rpcClient.
-                    // Closing earlier would leave the Realtek tasks using a closed handle. An
-                    // exception from a task surfaces here as an AggregateException and is logged
-                    // by the catch below.
-                    if (NetworkEventManger.Instance.SupportIntelWoW == true)
-                        intelWowTask?.Wait();
-                    
-                    if (NetworkEventManger.Instance.SupportQualcommWoW == true)
-                        qualcommWifiTask?.Wait();
-
-                    if (NetworkEventManger.Instance.SupportRtkEthWoW == true)
-                        rtkEthernetWolTask?.Wait();
-                        
-                    if (NetworkEventManger.Instance.SupportRtkWIFIWoW == true)
-                        rtkWifiTask?.Wait();
+                    // Closing earlier would leave the Realtek tasks using a closed handle. WaitAll
+                    // waits for every task, also when one fails; the failures then surface as one
+                    // AggregateException, logged by the catch below.
+                    System.Threading.Tasks.Task.WaitAll(new[] { intelWowTask, qualcommWifiTask, rtkEthernetWolTask, rtkWifiTask }.Where(t => t != null).ToArray());
                 }
                 catch (Exception ee)
                 {
