@@ -41,6 +41,8 @@ namespace BRIVERIA.Galteno.P2pTransfer
             }
             Task.Run(async () =>
             {
+                // The source is let go under the lock before it is disposed, so Cancel() never
+                // reaches a disposed one.
                 using (_cancellationSource)
                 {
                     try
@@ -49,11 +51,19 @@ namespace BRIVERIA.Galteno.P2pTransfer
                         OnStopped();
                         Stopped?.Invoke(this, null);
                     }
-                    catch (Exception e) { }
-                }
-                lock (_cancellationLock)
-                {
-                    _cancellationSource = null;
+                    catch (Exception e)
+                    {
+                        LogCritical($"Start() --> Task [{_id}] failed.", e);
+                        OnStopped();
+                        Stopped?.Invoke(this, null);
+                    }
+                    finally
+                    {
+                        lock (_cancellationLock)
+                        {
+                            _cancellationSource = null;
+                        }
+                    }
                 }
             });
             return true;

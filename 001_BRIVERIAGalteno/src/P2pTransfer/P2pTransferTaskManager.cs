@@ -131,10 +131,9 @@ namespace BRIVERIA.Galteno.P2pTransfer
 
         public void RemoveStreamingTask()
         {
-            for (int i = _tasks.Count - 1; i >= 0; i--)
+            // Values is a snapshot, so removing while walking it is safe.
+            foreach (P2pTransferTaskBase task in _tasks.Values)
             {
-                var eletask = _tasks.ElementAt(i);
-                P2pTransferTaskBase task = eletask.Value;
                 if (task.Type == P2pTransTaskType.Streaming)
                 {
                     RemoveTask(task);
@@ -208,8 +207,16 @@ namespace BRIVERIA.Galteno.P2pTransfer
                     for (retryCount = 0; retryCount <= 20; retryCount++)
                     {
                         channel = new Socket(AddressFamily.InterNetwork, SocketType.Stream);
-                        channel.Bind(SignalingReceiverManager.Instance.GetSocket(channelId));
-                        channel.Listen(100);
+                        try
+                        {
+                            channel.Bind(SignalingReceiverManager.Instance.GetSocket(channelId));
+                            channel.Listen(100);
+                        }
+                        catch
+                        {
+                            channel.Close();
+                            throw;
+                        }
                         LogDebug($"CreateChannelAsTaskDispacher() --> channel.State [{channel.State}].");
 
                         if(channel.State==SocketState.Listening)
@@ -220,7 +227,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
                         Thread.Sleep(1000); //sleep one sec then next retry
                     }
 
-                    if (retryCount >= 20)
+                    if (retryCount > 20)
                     {
                         throw new Exception("Max retry count exceeds 20 times.");
                     }

@@ -188,17 +188,25 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 _worker = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
                 _worker.Bind(_channel.Socket);
 
-                await Task.Run(() =>
+                try
                 {
-                    LogDebug($"GetDownloadFileStream() --> Try to connect to [{_channel.ServerEndPoint}].");
-                    _worker.Connect(_channel.ServerEndPoint);
-
-                    //-- STEP2: verify P2P Task
-                    if (!Verification(_worker, transferId, blob))
+                    await Task.Run(() =>
                     {
-                        throw new InvalidOperationException($"Verification is failed.");
-                    }
-                }, cancelToken);
+                        LogDebug($"GetDownloadFileStream() --> Try to connect to [{_channel.ServerEndPoint}].");
+                        _worker.Connect(_channel.ServerEndPoint);
+
+                        //-- STEP2: verify P2P Task
+                        if (!Verification(_worker, transferId, blob))
+                        {
+                            throw new InvalidOperationException($"Verification is failed.");
+                        }
+                    }, cancelToken);
+                }
+                catch
+                {
+                    _worker.Close();
+                    throw;
+                }
 
                 _toStream = new QueueStream();
                 LogDebug($"GetDownloadFileStream() --> Start downloading file in length [{p2pDownResp.Size}] with offset [{offset}].");
@@ -217,6 +225,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     catch (Exception e)
                     {
                         recordResult = 1;
+                        // Closed, so its reader is not left waiting for data that will not come.
+                        _toStream.Close();
                         throw (e);
                     }
                     finally
@@ -362,13 +372,21 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 _worker.Bind(_channel.Socket);
                 
 
-                LogDebug($"GetThumbnailStream() --> Try to connect to [{_channel.ServerEndPoint}].");
-                _worker.Connect(_channel.ServerEndPoint);
-
-                //-- STEP3: verify P2P Task
-                if (!Verification(_worker, transferId, blob))
+                try
                 {
-                    throw new InvalidOperationException($"Verification is failed.");
+                    LogDebug($"GetThumbnailStream() --> Try to connect to [{_channel.ServerEndPoint}].");
+                    _worker.Connect(_channel.ServerEndPoint);
+
+                    //-- STEP3: verify P2P Task
+                    if (!Verification(_worker, transferId, blob))
+                    {
+                        throw new InvalidOperationException($"Verification is failed.");
+                    }
+                }
+                catch
+                {
+                    _worker.Close();
+                    throw;
                 }
 
                 var ret = new ThumbnailStreamInfo
@@ -393,6 +411,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     catch (Exception e)
                     {
                         recordResult = 1;
+                        // Closed, so its reader is not left waiting for data that will not come.
+                        ret._toStream.Close();
                         throw (e);
                     }
                     finally
