@@ -88,9 +88,9 @@ namespace Galteno.Tests
             Assert.Equal(path, Core.Instance.StreamingList[id]);
             Assert.Equal(Core.Instance.StreamingServerPort, (int)answer["Port"]);
 
-            // netsh bound the port to the certificate the cloud sent, which is in the machine store.
-            string[] binding = File.ReadAllLines(bindings).Single().Split(' ');
-            Assert.Equal($"127.0.0.1:{answer["Port"]}", binding[0]);
+            // netsh bound the port to the certificate the cloud sent, which is in the machine store
+            // (a retried open leaves the first port's binding beside it).
+            string[] binding = File.ReadAllLines(bindings).Select(line => line.Split(' ')).Single(b => b[0] == $"127.0.0.1:{answer["Port"]}");
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             Assert.NotEmpty(store.Certificates.Find(X509FindType.FindByThumbprint, binding[1], false));
