@@ -9,9 +9,9 @@ namespace BRIVERIA.Galteno.P2pTransfer
         {
             using (SHA256 sha = new SHA256CryptoServiceProvider())
             using (MD5 md5 = new MD5CryptoServiceProvider())
-            using (ICryptoTransform encrypto = new AesCryptoServiceProvider().CreateEncryptor(sha.ComputeHash(blob), md5.ComputeHash(blob)))
+            using (ICryptoTransform encryptor = new AesCryptoServiceProvider().CreateEncryptor(sha.ComputeHash(blob), md5.ComputeHash(blob)))
             {
-                return encrypto.TransformFinalBlock(data, 0, count);
+                return encryptor.TransformFinalBlock(data, 0, count);
             }
         }
 
@@ -19,9 +19,9 @@ namespace BRIVERIA.Galteno.P2pTransfer
         {
             using (SHA256 sha = new SHA256CryptoServiceProvider())
             using (MD5 md5 = new MD5CryptoServiceProvider())
-            using (ICryptoTransform encrypto = new AesCryptoServiceProvider().CreateDecryptor(sha.ComputeHash(blob), md5.ComputeHash(blob)))
+            using (ICryptoTransform decryptor = new AesCryptoServiceProvider().CreateDecryptor(sha.ComputeHash(blob), md5.ComputeHash(blob)))
             {
-                return encrypto.TransformFinalBlock(data, 0, count);
+                return decryptor.TransformFinalBlock(data, 0, count);
             }
         }
     }

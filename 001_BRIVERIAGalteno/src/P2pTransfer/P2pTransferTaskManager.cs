@@ -68,7 +68,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
 
             try
             {
-                result = _tasks.TryRemove(task.Id, out P2pTransferTaskBase _task);
+                result = _tasks.TryRemove(task.Id, out _);
                 if (result)
                 {
                     LogDebug("RemoveTask() --> Remove Task [" + task.Id+"]");
@@ -377,30 +377,30 @@ namespace BRIVERIA.Galteno.P2pTransfer
 
                     SecureString blob = SignalingReceiverManager.Instance.GetSecretKey(channelId);
                     // decrypt
-                    var decrysteem = P2pTransSecurityHelper.Decrypt(Encoding.UTF8.GetBytes(SignalingSecurity.ConvertToUNSecureString(blob)), buf, recvStatus);
+                    var decrypted = P2pTransSecurityHelper.Decrypt(Encoding.UTF8.GetBytes(SignalingSecurity.ConvertToUNSecureString(blob)), buf, recvStatus);
 
                     // verfication
                     SecureString inToken = SignalingReceiverManager.Instance.GetToken(channelId);
 
                     int tokenLen = SignalingSecurity.ConvertToUNSecureString(inToken).Length;
-                    string decryToken = Encoding.UTF8.GetString(decrysteem.Take(tokenLen).ToArray());
+                    string decryToken = Encoding.UTF8.GetString(decrypted.Take(tokenLen).ToArray());
                     if (decryToken != SignalingSecurity.ConvertToUNSecureString(inToken))
                     {
                         throw new InvalidDataException("Token is invalid");
                     }
 
-                    var jsonbuf = decrysteem.Skip(tokenLen).ToArray(); //message
-                    string json = Encoding.UTF8.GetString(jsonbuf);
-                    LogDebug("Verification() --> Receive task ID [" + json + "].");
+                    var taskIdBytes = decrypted.Skip(tokenLen).ToArray(); //message
+                    string taskId = Encoding.UTF8.GetString(taskIdBytes);
+                    LogDebug("Verification() --> Receive task ID [" + taskId + "].");
 
-                    if (!_tasks.TryGetValue(json, out task))
+                    if (!_tasks.TryGetValue(taskId, out task))
                     {
-                        throw new InvalidDataException("Unknown task ID [" + json + "]");
+                        throw new InvalidDataException("Unknown task ID [" + taskId + "]");
                     }
 
                     LogDebug("Verification() --> Task found. Send ACK [" + task.Id + "].");
 
-                    byte[] outbuf = P2pTransSecurityHelper.Encrypt(task.Blob, jsonbuf, jsonbuf.Length);
+                    byte[] outbuf = P2pTransSecurityHelper.Encrypt(task.Blob, taskIdBytes, taskIdBytes.Length);
                     worker.Send(outbuf, 0, outbuf.Length);
 
                 }

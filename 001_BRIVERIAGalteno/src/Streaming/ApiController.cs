@@ -1,4 +1,3 @@
-using BRIVERIA.Galteno.Streaming;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -24,15 +24,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
         {
             LogDebug("RdpProxyHandler.ProcessRequest() -->");
 
-            HttpResponseMessage httpResponseMessage = new HttpResponseMessage();
-
-            MemoryStream requestMemoryStream;
+            MemoryStream responseMemoryStream;
             byte[] result;
-            using (MemoryStream resultMemoryStream = new MemoryStream())
+            using (MemoryStream requestMemoryStream = new MemoryStream())
             {
-                await request.Stream.CopyToAsync(resultMemoryStream);
+                await request.Stream.CopyToAsync(requestMemoryStream);
 
-                if (resultMemoryStream.Length == 0)
+                if (requestMemoryStream.Length == 0)
                 {
                     response.StatusCode = System.Net.HttpStatusCode.OK;
                     response.HttpHeaders = new Dictionary<string, string>() { { "X-TTRELAY-RDPPROXY", "On-Premise Target" } };
@@ -41,13 +39,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                 }
 
                 // null when the request cannot be unpacked or handled: answered as a bad request.
-                result = await DoActionForResult(resultMemoryStream.ToArray(), ctx);
-                requestMemoryStream = new MemoryStream(result ?? new byte[0]);
+                result = await DoActionForResult(requestMemoryStream.ToArray(), ctx);
+                responseMemoryStream = new MemoryStream(result ?? new byte[0]);
             }
 
             response.StatusCode = result == null ? System.Net.HttpStatusCode.BadRequest : System.Net.HttpStatusCode.OK;
             response.HttpHeaders = new Dictionary<string, string>() { { "X-TTRELAY-RDPPROXY", "On-Premise Target" } };
-            response.Stream = requestMemoryStream;
+            response.Stream = responseMemoryStream;
 
             LogDebug("RdpProxyHandler.ProcessRequest() <--");
         }
@@ -97,7 +95,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                     }
                                     catch (Exception) { }
                                 };
-                                rdphost.Start(3389);
+                                rdphost.Start(P2pRdpProxyTask.RdpPort);
                                 Core.Instance.RdpRelayCount = 1;
                                 
                                 if (!rdpConn.IsWebSocketReady())
@@ -154,7 +152,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                             var startTcpReq = request.Content as StartTcpProxyRequest;
                             LogCritical("Reqest to start P2P agent (TCP) of remote desktop proxy.");
 
-                            int listenPort = 3389;
+                            int listenPort = P2pRdpProxyTask.RdpPort;
                             RdpSettingState startTcpRdpState = RdpSettingState.Ready;
                             if (Core.Instance.RdpCheckLoginAllowed())
                             {
@@ -165,7 +163,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                     if (server.IsStopped == true)
                                     {
                                         LogCritical("[StartTcpProxy] Start RdpTcpProxyServer.");
-                                        if (server.Start(localIp.Address, 0, startTcpReq.LinkName, 3389))
+                                        if (server.Start(localIp.Address, 0, startTcpReq.LinkName, P2pRdpProxyTask.RdpPort))
                                         {
                                             listenPort = server.ListeningPort;
                                         }
@@ -202,15 +200,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                             break;
 
                         case RpcType.StopTcpProxy:
-                            var stopTcpReq = request.Content as StopTcpProxyRequest;
                             LogCritical("Reqest to stop P2P agent (TCP) of remote desktop proxy.");
 
-                            int subTcpResult = 0;
                             RdpTcpProxyServer.Instance.ActiveClose("DoActionForResult");
 
                             var stopTcpRdpResponse = new StopTcpProxyResponse
                             {
-                                Result = subTcpResult,
+                                Result = 0,
                             };
                             response = RpcResponse.Pack(RpcType.StopTcpProxy, stopTcpRdpResponse);
                             break;

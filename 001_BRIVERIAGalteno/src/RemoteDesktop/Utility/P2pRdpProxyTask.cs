@@ -13,7 +13,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
     /// </summary>
     class P2pRdpProxyTask : P2pTransferTaskBase
     {
-        private const int RdpPort = 3389;
+        internal const int RdpPort = 3389;
         private readonly string _linkName;
 
         public P2pRdpProxyTask(string taskId, string channelId, byte[] blob, string linkName) : base(P2pTransTaskType.RdpProxy, taskId, channelId, blob)
