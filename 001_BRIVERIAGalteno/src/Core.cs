@@ -49,7 +49,7 @@ namespace BRIVERIA.Galteno
 
         [DllImport("GaltenoServiceAgent.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.BStr)]
-        private static extern string ZaCmdFunc(int cmd, int target, [MarshalAs(UnmanagedType.BStr)]string requset);
+        private static extern string ZaCmdFunc(int cmd, int target, [MarshalAs(UnmanagedType.BStr)]string request);
 
         private RelayServerConnector _connector;
 
@@ -453,8 +453,7 @@ namespace BRIVERIA.Galteno
                 }
             }
 
-            // ignoreSslErrors is never set before this point in the constructor, so this block
-            // runs only if the field gets a value before it.
+            // ignoreSslErrors is never set, so this block does not run.
             if (ignoreSslErrors)
             {
                 // Removing before adding keeps the handler from being registered twice if this
@@ -599,10 +598,10 @@ namespace BRIVERIA.Galteno
             do
             {
                 // Port 0 makes the OS choose a free ephemeral port on the loopback address.
-                TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
             } while (port >= 44300 && port <= 44399);
 
             return port;

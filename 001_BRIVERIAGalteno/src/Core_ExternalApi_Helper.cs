@@ -22,14 +22,14 @@ namespace BRIVERIA.Galteno
                     // The command is sent as a JSON text naming the command. The reply is expected
                     // to carry error_code and response_value.
                     string callerMessage = string.Format(@"{{""cmd"":""{0}"", }}", "get_file_task_count");
-                    Newtonsoft.Json.Linq.JObject output2 = Newtonsoft.Json.Linq.JObject.Parse(_connector.RelayServerConnectionCommander(callerMessage));
+                    Newtonsoft.Json.Linq.JObject reply = Newtonsoft.Json.Linq.JObject.Parse(_connector.RelayServerConnectionCommander(callerMessage));
 
                     // error_code "0" means success. A reply lacking either property throws and
                     // ends in the catch, returning the default.
-                    string error_code = output2.Property("error_code").Value.ToString();
+                    string error_code = reply.Property("error_code").Value.ToString();
                     if (error_code == "0")
                     {
-                        string response_value = output2.Property("response_value").Value.ToString();
+                        string response_value = reply.Property("response_value").Value.ToString();
                         if (Int32.TryParse(response_value, out count))
                         {
                             LogInfo($"GetRelayFileTaskCount response_value = {response_value}, count = {count}");
@@ -61,12 +61,12 @@ namespace BRIVERIA.Galteno
                 if (_connector != null)
                 {
                     string callerMessage = string.Format(@"{{""cmd"":""{0}"", }}", "stop_file_task_count");
-                    Newtonsoft.Json.Linq.JObject output2 = Newtonsoft.Json.Linq.JObject.Parse(_connector.RelayServerConnectionCommander(callerMessage));
+                    Newtonsoft.Json.Linq.JObject reply = Newtonsoft.Json.Linq.JObject.Parse(_connector.RelayServerConnectionCommander(callerMessage));
 
-                    string error_code = output2.Property("error_code").Value.ToString();
+                    string error_code = reply.Property("error_code").Value.ToString();
                     if (error_code == "0")
                     {
-                        string response_value = output2.Property("response_value").Value.ToString();
+                        string response_value = reply.Property("response_value").Value.ToString();
                         var ret_result = Int32.TryParse(response_value, out ret);
                         result = (ret_result && ret == 0) ? true : false;
                         if (ret_result)
@@ -80,7 +80,7 @@ namespace BRIVERIA.Galteno
                     }
                     else
                     {
-                        LogInfo($"GetRelayFileTaskCount error_code = {error_code}");
+                        LogInfo($"StopRelayFileTask error_code = {error_code}");
                     }
                 }
             }
@@ -103,12 +103,12 @@ namespace BRIVERIA.Galteno
                 {
                     string cmd_string = @"{{""cmd"":""{0}"", }}";
                     string callerMessage = (enable) ? string.Format(cmd_string, "enable_skip_on_close_login_task") : string.Format(cmd_string, "disable_skip_on_close_login_task");
-                    Newtonsoft.Json.Linq.JObject output2 = Newtonsoft.Json.Linq.JObject.Parse(_connector.RelayServerConnectionCommander(callerMessage));
+                    Newtonsoft.Json.Linq.JObject reply = Newtonsoft.Json.Linq.JObject.Parse(_connector.RelayServerConnectionCommander(callerMessage));
 
-                    string error_code = output2.Property("error_code").Value.ToString();
+                    string error_code = reply.Property("error_code").Value.ToString();
                     if (error_code == "0")
                     {
-                        string response_value = output2.Property("response_value").Value.ToString();
+                        string response_value = reply.Property("response_value").Value.ToString();
                         // result stays false when the reply is not "True" or "False"
                         // (case-insensitive), as well as on error or exception.
                         bool response = (Boolean.TryParse(response_value, out result));
@@ -144,28 +144,28 @@ namespace BRIVERIA.Galteno
                 rpcClient = InitializeFunc();
                 // 528 bytes is the reply buffer the service fills for the info command. The
                 // version and path offsets below depend on this layout.
-                byte[] key = new byte[528];
+                byte[] buf = new byte[528];
                 // With no RPC client, the request is skipped and only logged.
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
-                            UInt32 result2 = 0;
-                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_ZAS_INFO, key.Length, pinnedKeyAddr, ref result2);
+                            UInt32 rpc_result = 0;
+                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_ZAS_INFO, buf.Length, pinnedBufAddr, ref rpc_result);
 
                             if (ret)
                             {
-                                ver = $"{ BitConverter.ToInt16(key, 0)}.{ BitConverter.ToInt16(key, 2)}.{ BitConverter.ToInt16(key, 4)}.{ BitConverter.ToInt16(key, 6)}";
+                                ver = $"{ BitConverter.ToInt16(buf, 0)}.{ BitConverter.ToInt16(buf, 2)}.{ BitConverter.ToInt16(buf, 4)}.{ BitConverter.ToInt16(buf, 6)}";
                                 // The path is UTF-16 text from byte 8. Only 260 bytes are decoded,
                                 // which is at most 130 characters. Trailing NULs of the fixed-size
                                 // field are trimmed.
-                                path = Encoding.Unicode.GetString(key, 8, 260).TrimEnd('\0');
+                                path = Encoding.Unicode.GetString(buf, 8, 260).TrimEnd('\0');
                             }
                         }
                         catch(Exception ee)
@@ -176,10 +176,10 @@ namespace BRIVERIA.Galteno
                         {
                             // The handle is freed only once its address was obtained. This pairs
                             // Alloc with exactly one Free per call.
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -209,19 +209,19 @@ namespace BRIVERIA.Galteno
                 rpcClient = InitializeFunc();
                 // Single-byte buffer. These commands carry no payload, but the service still
                 // receives a valid pinned address and length.
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
-                            UInt32 result2 = 0;
-                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_UPDATE_UWP_POWER_SETTING, key.Length, pinnedKeyAddr, ref result2);
+                            UInt32 rpc_result = 0;
+                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_UPDATE_UWP_POWER_SETTING, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogCritical($"UpdateUwpPowerSetting={ret}");
                         }
                         catch(Exception ee)
@@ -230,10 +230,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -258,19 +258,19 @@ namespace BRIVERIA.Galteno
             try
             {
                 rpcClient = InitializeFunc();
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
-                            UInt32 result2 = 0;
-                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_RESET_UWP_POWER_SETTING, key.Length, pinnedKeyAddr, ref result2);
+                            UInt32 rpc_result = 0;
+                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_RESET_UWP_POWER_SETTING, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogCritical($"ResetUwpPowerSetting={ret}");
                         }
                         catch(Exception ee)
@@ -279,10 +279,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -307,19 +307,19 @@ namespace BRIVERIA.Galteno
             try
             {
                 rpcClient = InitializeFunc();
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
-                            UInt32 result2 = 0;
-                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_ENABLE_NIC_WAKEUP_CONFIG, key.Length, pinnedKeyAddr, ref result2);
+                            UInt32 rpc_result = 0;
+                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_ENABLE_NIC_WAKEUP_CONFIG, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogCritical($"EnableNICWakeupConfig={ret}");
                         }
                         catch(Exception ee)
@@ -328,10 +328,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -356,19 +356,19 @@ namespace BRIVERIA.Galteno
             try
             {
                 rpcClient = InitializeFunc();
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
-                            UInt32 result2 = 0;
-                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_DISABLE_NIC_WAKEUP_CONFIG, key.Length, pinnedKeyAddr, ref result2);
+                            UInt32 rpc_result = 0;
+                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_DISABLE_NIC_WAKEUP_CONFIG, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogCritical($"DisableNICWakeupConfig={ret}");
                         }
                         catch(Exception ee)
@@ -377,10 +377,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -412,27 +412,27 @@ namespace BRIVERIA.Galteno
             try
             {
                 rpcClient = InitializeFunc();
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 // Always 1 here, because the method already returned when the state was false.
-                key[0] = (RecoveryManager.Instance._ui_connected_state ? (byte)1 : (byte)0);
+                buf[0] = (RecoveryManager.Instance._ui_connected_state ? (byte)1 : (byte)0);
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
-                            UInt32 result2 = 0;
-                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_NOTIFY_BRIVERIA_NEAR_UI_STATE, key.Length, pinnedKeyAddr, ref result2);
+                            UInt32 rpc_result = 0;
+                            var ret = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_NOTIFY_BRIVERIA_NEAR_UI_STATE, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogInfo($"NotifyBriveriaNearUiState={ret}");
                             // ret is the delivery status. The service's own result is logged only
                             // when the call got through.
                             if(ret)
                             {
-                                LogCritical($"NotifyBriveriaNearUiState result={result2}");
+                                LogCritical($"NotifyBriveriaNearUiState result={rpc_result}");
                             }
                         }
                         catch(Exception ee)
@@ -441,10 +441,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -484,19 +484,19 @@ namespace BRIVERIA.Galteno
                 try
                 {
                     rpcClient = InitializeFunc();
-                    byte[] key = new byte[1];
+                    byte[] buf = new byte[1];
                     if (rpcClient != IntPtr.Zero)
                     {
-                        if (key != null)
+                        if (buf != null)
                         {
-                            var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                            var pinnedKeyAddr = IntPtr.Zero;
+                            var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                            var pinnedBufAddr = IntPtr.Zero;
                             try
                             {
-                                pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                                pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
                                 UInt32 rpc_result = 0;
-                                var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_GET_UI_CONNECTED_STATE, key.Length, pinnedKeyAddr, ref rpc_result);
+                                var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_GET_UI_CONNECTED_STATE, buf.Length, pinnedBufAddr, ref rpc_result);
                                 LogInfo($"GetCallGetUiConnectedState={rpc_status}");
                                 if(rpc_status)
                                 {
@@ -506,10 +506,10 @@ namespace BRIVERIA.Galteno
                                     if(rpc_result == 0)
                                     {
                                         result = true;
-                                        LogInfo($"GetCallGetUiConnectedState buf[0]={key[0]}");
+                                        LogInfo($"GetCallGetUiConnectedState buf[0]={buf[0]}");
                                         // Only byte value 1 counts as connected. Any other value
                                         // leaves value false while result is still true.
-                                        if(key[0]==1)
+                                        if(buf[0]==1)
                                         {
                                             value = true;
                                         }
@@ -522,10 +522,10 @@ namespace BRIVERIA.Galteno
                             }
                             finally
                             {
-                                if (pinnedKeyAddr != IntPtr.Zero)
+                                if (pinnedBufAddr != IntPtr.Zero)
                                 {
-                                    pinnedKey.Free();
-                                    pinnedKeyAddr = IntPtr.Zero;
+                                    pinnedBuf.Free();
+                                    pinnedBufAddr = IntPtr.Zero;
                                 }
                             }
                         }
@@ -564,19 +564,19 @@ namespace BRIVERIA.Galteno
                 try
                 {
                     rpcClient = InitializeFunc();
-                    byte[] key = new byte[1];
+                    byte[] buf = new byte[1];
                     if (rpcClient != IntPtr.Zero)
                     {
-                        if (key != null)
+                        if (buf != null)
                         {
-                            var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                            var pinnedKeyAddr = IntPtr.Zero;
+                            var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                            var pinnedBufAddr = IntPtr.Zero;
                             try
                             {
-                                pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                                pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
                                 UInt32 rpc_result = 0;
-                                var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_SET_RECOVERY_DATA_TO_SERVICE, key.Length, pinnedKeyAddr, ref rpc_result);
+                                var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_SET_RECOVERY_DATA_TO_SERVICE, buf.Length, pinnedBufAddr, ref rpc_result);
                                 LogInfo($"SetRecoveryDataToService={rpc_status}");
                                 if(rpc_status)
                                 {
@@ -595,10 +595,10 @@ namespace BRIVERIA.Galteno
                             }
                             finally
                             {
-                                if (pinnedKeyAddr != IntPtr.Zero)
+                                if (pinnedBufAddr != IntPtr.Zero)
                                 {
-                                    pinnedKey.Free();
-                                    pinnedKeyAddr = IntPtr.Zero;
+                                    pinnedBuf.Free();
+                                    pinnedBufAddr = IntPtr.Zero;
                                 }
                             }
                         }
@@ -630,19 +630,19 @@ namespace BRIVERIA.Galteno
             try
             {
                 rpcClient = InitializeFunc();
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
                             UInt32 rpc_result = 0;
-                            var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_STOP_SERVICE_AGENT_WATCH_DOG, key.Length, pinnedKeyAddr, ref rpc_result);
+                            var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_STOP_SERVICE_AGENT_WATCH_DOG, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogCritical($"StopServiceAgentWatchDog={rpc_status}");
                             if(rpc_status)
                             {
@@ -661,10 +661,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -694,19 +694,19 @@ namespace BRIVERIA.Galteno
             try
             {
                 rpcClient = InitializeFunc();
-                byte[] key = new byte[1];
+                byte[] buf = new byte[1];
                 if (rpcClient != IntPtr.Zero)
                 {
-                    if (key != null)
+                    if (buf != null)
                     {
-                        var pinnedKey = GCHandle.Alloc(key, GCHandleType.Pinned);
-                        var pinnedKeyAddr = IntPtr.Zero;
+                        var pinnedBuf = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                        var pinnedBufAddr = IntPtr.Zero;
                         try
                         {
-                            pinnedKeyAddr = pinnedKey.AddrOfPinnedObject();
+                            pinnedBufAddr = pinnedBuf.AddrOfPinnedObject();
 
                             UInt32 rpc_result = 0;
-                            var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_SENT_DEVICE_WAKE_UP_EVENT, key.Length, pinnedKeyAddr, ref rpc_result);
+                            var rpc_status = RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_SENT_DEVICE_WAKE_UP_EVENT, buf.Length, pinnedBufAddr, ref rpc_result);
                             LogInfo($"SendWakeUpEvent={rpc_status}");
                             if(rpc_status)
                             {
@@ -719,10 +719,10 @@ namespace BRIVERIA.Galteno
                         }
                         finally
                         {
-                            if (pinnedKeyAddr != IntPtr.Zero)
+                            if (pinnedBufAddr != IntPtr.Zero)
                             {
-                                pinnedKey.Free();
-                                pinnedKeyAddr = IntPtr.Zero;
+                                pinnedBuf.Free();
+                                pinnedBufAddr = IntPtr.Zero;
                             }
                         }
                     }
@@ -829,8 +829,9 @@ namespace BRIVERIA.Galteno
                             using Microsoft.Win32.RegistryKey key_BRIVERIA_Config = key_localmachine.OpenSubKey(@"SOFTWARE\BRIVERIA\Config");
                             if(key_BRIVERIA_Config != null)
                             {
-                                // A missing value, or a value that is not a string, yields null
-                                // here. That null becomes empty, and the next source is tried.
+                                // A missing value yields null, which becomes empty; a value that is
+                                // not a string throws, and the catch below leaves uuid empty. Either
+                                // way the next source is tried.
                                 uuid = (String)key_BRIVERIA_Config.GetValue("RandomUUID") ?? string.Empty;
                             }
                         }
@@ -946,7 +947,7 @@ namespace BRIVERIA.Galteno
                         });
                     }
 
-                    // Dsiable Qualcomm WOW.
+                    // Disable Qualcomm WOW.
                     System.Threading.Tasks.Task qualcommWifiTask = null;
                     if (NetworkEventManger.Instance.SupportQualcommWoW == true)
                     {
@@ -955,7 +956,7 @@ namespace BRIVERIA.Galteno
                         LogInfo($"{qualcommDisableCommand}");
                         qualcommWifiTask = System.Threading.Tasks.Task.Run(() =>
                         {
-                            System.Diagnostics.ProcessStartInfo intelWiFiProc = new System.Diagnostics.ProcessStartInfo()
+                            System.Diagnostics.ProcessStartInfo qualcommWiFiProc = new System.Diagnostics.ProcessStartInfo()
                             {
                                 CreateNoWindow = true,
                                 WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory,
@@ -965,7 +966,7 @@ namespace BRIVERIA.Galteno
                                 Arguments = "disable"
                             };
 
-                            using System.Diagnostics.Process process = System.Diagnostics.Process.Start(intelWiFiProc);
+                            using System.Diagnostics.Process process = System.Diagnostics.Process.Start(qualcommWiFiProc);
                             process.WaitForExit();
                             LogInfo($"{qualcommWifiWow} = 0x{process.ExitCode.ToString("X8")}");
                         });
@@ -1003,8 +1004,8 @@ namespace BRIVERIA.Galteno
                                         var msgPinned = GCHandle.Alloc(msgBytes, GCHandleType.Pinned);
                                         var msgAddr = msgPinned.AddrOfPinnedObject();
 
-                                        UInt32 result2 = 0;
-                                        RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_LAUNCH_REALTEK_ETHERNET_SERVICE, msgBytes.Length, msgAddr, ref result2);
+                                        UInt32 rpc_result = 0;
+                                        RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_LAUNCH_REALTEK_ETHERNET_SERVICE, msgBytes.Length, msgAddr, ref rpc_result);
 
                                         msgPinned.Free();
                                         msgAddr = IntPtr.Zero;
@@ -1043,8 +1044,8 @@ namespace BRIVERIA.Galteno
                                     var msgPinned = GCHandle.Alloc(msgBytes, GCHandleType.Pinned);
                                     var msgAddr = msgPinned.AddrOfPinnedObject();
 
-                                    UInt32 result2 = 0;
-                                    RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_LAUNCH_REALTEK_SERVICE_WITH_ARG, msgBytes.Length, msgAddr, ref result2);
+                                    UInt32 rpc_result = 0;
+                                    RpcGaltenoAgentRequest(rpcClient, (int)ServiceRpcCmd.RPC_CMD_LAUNCH_REALTEK_SERVICE_WITH_ARG, msgBytes.Length, msgAddr, ref rpc_result);
 
                                     msgPinned.Free();
                                     msgAddr = IntPtr.Zero;

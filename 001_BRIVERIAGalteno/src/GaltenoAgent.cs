@@ -22,7 +22,7 @@ namespace BRIVERIA.Galteno
         [DllImport("GaltenoServiceAgent.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.BStr)]
         private static extern string ZaCmdFunc(int cmd, int target,
-            [MarshalAs(UnmanagedType.BStr)] string requset);
+            [MarshalAs(UnmanagedType.BStr)] string request);
 
         private static readonly Lazy<GaltenoAgent> LazyInstance = new Lazy<GaltenoAgent>(() => new GaltenoAgent());
 

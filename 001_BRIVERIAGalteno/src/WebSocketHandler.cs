@@ -53,8 +53,7 @@ namespace BRIVERIA.Galteno
             {
                 targetName = target;
 
-                // "https" is tested first because every "https" URL also starts with "http";
-                // reversing the checks would yield "wss" URLs prefixed "ws".
+                // "https" becomes "wss" and "http" becomes "ws".
                 if (server_url.StartsWith("https"))
                 {
                     wsURL = "wss" + server_url.Remove(0, 5) + "/rconn_";
