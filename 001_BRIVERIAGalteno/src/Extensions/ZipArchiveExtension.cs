@@ -39,12 +39,12 @@ namespace BRIVERIA.Galteno.Extensions
                 entryName = Path.GetFileName(sourceDirPath);
             }
 
-            var files = Directory.GetFiles(sourceDirPath).Concat(Directory.GetDirectories(sourceDirPath)).ToArray();
-            foreach (var item in files)
+            var items = Directory.GetFiles(sourceDirPath).Concat(Directory.GetDirectories(sourceDirPath)).ToArray();
+            foreach (var item in items)
             {
-                var _entryName = Path.GetFileName(item);
+                var itemName = Path.GetFileName(item);
                 // Zip entry names separate folders with '/' on every system.
-                archive.CreateEntryFromAny(item, Path.Combine(entryName, _entryName).Replace('\\', '/'), level);
+                archive.CreateEntryFromAny(item, Path.Combine(entryName, itemName).Replace('\\', '/'), level);
             }
         }
     }

@@ -94,10 +94,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     string id = GetHeader(request, "id");
                     string root = GetHeader(request, "root");
                     int type = int.Parse(GetHeader(request, "type"));
-                    string @offset = GetHeader(request, "offset");
+                    string offset = GetHeader(request, "offset");
                     string size = GetHeader(request, "size");
 
-                    long llOffset = Int64.Parse(@offset);
+                    long llOffset = Int64.Parse(offset);
                     long llSize = Int64.Parse(size);
 
                     HttpResponseMessage syncItemResponseMessage = null;
@@ -296,9 +296,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
             {
                 LogCritical($"Error occurred in while download file", ex);
 
-                var responseData = new HttpResponseMessage(HttpStatusCode.ExpectationFailed);
-
-                response.StatusCode = responseData.StatusCode;
+                response.StatusCode = HttpStatusCode.ExpectationFailed;
             }
         }
 
@@ -314,10 +312,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         return;
                     }
 
-                    bool isSucess = await QRcodeUploadFile(request, cancellationToken);
+                    bool isSuccess = await QRcodeUploadFile(request, cancellationToken);
                     //跳出QRcodeUploadFile
                     LogDebug("--------Out QRcodeUpload function--------");
-                    if (isSucess)
+                    if (isSuccess)
                     {
                         LogDebug("--------QRcodeUpload success--------");
                         HttpResponseMessage responseMessage = new HttpResponseMessage(HttpStatusCode.OK);
@@ -351,7 +349,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         string root = GetHeader(request, "root");
                         string itemName = HttpUtility.UrlDecode(GetHeader(request, "name"));
                         int type = int.Parse(GetHeader(request, "type"));
-                        string @offset = GetHeader(request, "offset");
+                        string offset = GetHeader(request, "offset");
                         string size = GetHeader(request, "size");
                         string hash = GetHeader(request, "hash");
                         string itemId = GetHeader(request, "itemId");
@@ -364,7 +362,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             itemId,
                             itemName,
                             type,
-                            @offset != string.Empty ? Int64.Parse(@offset) : 0,
+                            offset != string.Empty ? Int64.Parse(offset) : 0,
                             size != string.Empty ? Int64.Parse(size) : 0,
                             hash != string.Empty ? Convert.FromBase64String(HttpUtility.UrlDecode(hash)) : null,
                             request.Stream);
@@ -399,11 +397,11 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 if (request.Url.Split('/').Count() > 1)
                 {
                     // dest dir file path (destination)
-                    string toFilePath = GetHeader(request, "tofolder");
+                    string toFolder = GetHeader(request, "tofolder");
                     // temp file name in the destination folder (its name alone, so it stays in the folder)
-                    string tempFilePath = Path.GetFileName(GetHeader(request, "tempname"));
+                    string tempFileName = Path.GetFileName(GetHeader(request, "tempname"));
 
-                    string targetDirPath = HttpUtility.UrlDecode(toFilePath, System.Text.Encoding.UTF8);
+                    string targetDirPath = HttpUtility.UrlDecode(toFolder, System.Text.Encoding.UTF8);
 
                     if (targetDirPath == "userdefault")
                     {
@@ -414,7 +412,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         }
                     }
 
-                    string tempFilePath2 = $"{targetDirPath}\\{tempFilePath}";
+                    string tempFilePath = $"{targetDirPath}\\{tempFileName}";
 
                     #region Rights check
                     string selfCusid = string.Empty;
@@ -467,10 +465,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             string isRetry = GetHeader(request, "isretry");
 
                             HttpResponseMessage fileSizeMsg = new HttpResponseMessage(HttpStatusCode.OK);
-                            if (isRetry.Equals("true") && !System.IO.File.Exists(tempFilePath2))
+                            if (isRetry.Equals("true") && !System.IO.File.Exists(tempFilePath))
                             {
-                                string filenameok = GetHeader(request, "clientfilename");
-                                string newPath = $"{targetDirPath}\\{filenameok}";
+                                string clientFileName = GetHeader(request, "clientfilename");
+                                string newPath = $"{targetDirPath}\\{clientFileName}";
                                 if (System.IO.File.Exists(newPath))
                                 {
                                     System.IO.FileInfo finishfile = new System.IO.FileInfo(newPath);
@@ -492,8 +490,8 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             }
                             else
                             {
-                                var size = new System.IO.FileInfo(tempFilePath2);
-                                fileSizeMsg.Content = new StringContent(size.Length.ToString());
+                                var tempFileInfo = new System.IO.FileInfo(tempFilePath);
+                                fileSizeMsg.Content = new StringContent(tempFileInfo.Length.ToString());
                             }
 
                             fileSizeMsg.Content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
@@ -513,7 +511,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             }
                             LogDebug("Get into upload/file");
                             string m_CheckSum = string.Empty;
-                            var fstream = System.IO.File.Open(tempFilePath2, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                            var fstream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 
                             try
                             {
@@ -544,17 +542,17 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             string encodeFileName = GetHeader(request, "filename");
                             string decodeFileName = HttpUtility.UrlDecode(encodeFileName, System.Text.Encoding.UTF8);
                             string newFilePath = targetDirPath + "\\" + decodeFileName;
-                            bool retry_flag = GetHeader(request, "retry").Equals(string.Empty);
-                            string fileCheckParam = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
+                            bool noRetryHeader = GetHeader(request, "retry").Equals(string.Empty);
+                            string fileCheckParam = noRetryHeader ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
 
                             ulong totalFileSize = Convert.ToUInt64(fileCheckParam);
 
-                            if (!File.Exists(tempFilePath2) && !retry_flag)
+                            if (!File.Exists(tempFilePath) && !noRetryHeader)
                             {
                                 await Core.Instance.SendNotificationAsync("UploadStart", Encoding.UTF8.GetBytes(newFilePath));
                             }
-                            LogDebug($"Relay Upload() --> Expected newFilePath(retry = {retry_flag}): {newFilePath}");
-                            LogDebug($"Relay Upload() --> Start receiving file to [{tempFilePath2}] with length [{totalFileSize}].");
+                            LogDebug($"Relay Upload() --> Expected newFilePath(retry = {noRetryHeader}): {newFilePath}");
+                            LogDebug($"Relay Upload() --> Start receiving file to [{tempFilePath}] with length [{totalFileSize}].");
 
                             System.Threading.CancellationTokenSource source = new System.Threading.CancellationTokenSource();
                             CancellationToken token = source.Token;
@@ -564,7 +562,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             {
                                 LogDebug("Get into upload/file_v2");
                                 string m_CheckSum2 = string.Empty;
-                                fstream = System.IO.File.Open(tempFilePath2, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                                fstream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 
                                 try
                                 {
@@ -582,7 +580,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     break;
                                 }
 
-                                await Rename(encodeFileName, targetDirPath, tempFilePath2, response);
+                                await Rename(encodeFileName, targetDirPath, tempFilePath, response);
                                 if (cancellationToken.IsCancellationRequested == true)
                                 {
                                     response.StatusCode = HttpStatusCode.NoContent;
@@ -650,7 +648,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             {
                                 ct.ThrowIfCancellationRequested();
 
-                                len = await stream.ReadAsync(buffer, 0, 4096 * 1024, ct);
+                                len = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
                                 if (stream.Position == stream.Length)
                                 {
                                     md5.TransformFinalBlock(buffer, 0, len);
@@ -681,9 +679,9 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
         {
             try
             {
-                string toFilePath = GetHeader(request, "tofolder");
-                string tempFilePath = Path.GetFileName(GetHeader(request, "tempname"));
-                string targetDirPath = HttpUtility.UrlDecode(toFilePath, System.Text.Encoding.UTF8);
+                string toFolder = GetHeader(request, "tofolder");
+                string tempFileName = Path.GetFileName(GetHeader(request, "tempname"));
+                string targetDirPath = HttpUtility.UrlDecode(toFolder, System.Text.Encoding.UTF8);
                 if (targetDirPath == "userdefault")
                 {
                     targetDirPath = Core.Instance.DefaultTransferDirectory;
@@ -693,7 +691,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     }
                 }
 
-                using (var fstream = new FileStream($@"{targetDirPath}\{tempFilePath}", FileMode.OpenOrCreate))
+                using (var fstream = new FileStream($@"{targetDirPath}\{tempFileName}", FileMode.OpenOrCreate))
                 {
                     ulong totalFileSize = Convert.ToUInt64(GetHeader(request, "retry").Equals(string.Empty) ? GetHeader(request, "Content-Length") : GetHeader(request, "retry"));
                     ulong nowFileSize = Convert.ToUInt64(fstream.Length);
@@ -748,23 +746,23 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 string tempPathAllName = folderPath + "\\" + Guid.NewGuid().ToString() + ".anywhere";
                 LogDebug($"Save to : {tempPathAllName}");
 
-                long nonMultipartSize = Int64.Parse(GetHeader(request, "filesize"));
-                int multipartHeadLen = 0;
-                int nowPos = 0;
-                bool isOK = false;
+                long multipartSize = Int64.Parse(GetHeader(request, "filesize"));
+                int closingBoundaryLen = 0;
+                int lineBreakCount = 0;
+                bool headerSkipped = false;
                 long realFileSize = 0;
-                List<byte> printHeader = new List<byte>();
+                List<byte> partHeader = new List<byte>();
 
                 using (var fstream = new FileStream(tempPathAllName, FileMode.Append))
                 {
                     LogDebug($"In Using fstream");
 
                     ulong nowFileSize = Convert.ToUInt64(fstream.Length);
-                    LogDebug($"Package size : {nonMultipartSize.ToString()}");
+                    LogDebug($"Package size : {multipartSize.ToString()}");
                     byte[] buffer = new byte[2097152];
 
 
-                    while (nowFileSize < (ulong)nonMultipartSize)
+                    while (nowFileSize < (ulong)multipartSize)
                     {
                         int readLen = 0;
                         if (!Task.Run(async () => { readLen = await request.Stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken); }).Wait(TimeSpan.FromSeconds(30)))
@@ -776,30 +774,30 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                         for (int i = 0; i < readLen; i++)
                         {
-                            if (isOK == false)
+                            if (headerSkipped == false)
                             {
                                 if (buffer[i].Equals((byte)13))
                                 {
-                                    nowPos++;
+                                    lineBreakCount++;
                                 }
                                 if (buffer[i].Equals((byte)10))
                                 {
-                                    nowPos++;
+                                    lineBreakCount++;
                                 }
-                                printHeader.Add(buffer[i]);
+                                partHeader.Add(buffer[i]);
                                 // Taken once, at the end of the opening boundary line ("--B\r\n"); the closing
                                 // boundary ("\r\n--B--\r\n") is 4 bytes longer.
-                                if (nowPos == 2 && multipartHeadLen == 0)
+                                if (lineBreakCount == 2 && closingBoundaryLen == 0)
                                 {
-                                    multipartHeadLen = printHeader.Count() + 4;
+                                    closingBoundaryLen = partHeader.Count() + 4;
                                 }
-                                if (nowPos == 8)
+                                if (lineBreakCount == 8)
                                 {
-                                    isOK = true;
+                                    headerSkipped = true;
                                     continue;
                                 }
                             }
-                            if (isOK == true && realFileSize < (nonMultipartSize - multipartHeadLen - printHeader.Count()))
+                            if (headerSkipped == true && realFileSize < (multipartSize - closingBoundaryLen - partHeader.Count()))
                             {
                                 fstream.WriteByte(buffer[i]);
                                 realFileSize++;
@@ -808,13 +806,13 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                         nowFileSize += Convert.ToUInt64(readLen);
                     }
-                    LogDebug($"End While : {nowFileSize} / {nonMultipartSize - multipartHeadLen - printHeader.Count()}");
+                    LogDebug($"End While : {nowFileSize} / {multipartSize - closingBoundaryLen - partHeader.Count()}");
                 }
-                if (realFileSize == (nonMultipartSize - multipartHeadLen - printHeader.Count()))
+                if (realFileSize == (multipartSize - closingBoundaryLen - partHeader.Count()))
                 {
-                    string[] strPrintHeader = Regex.Split(Encoding.Default.GetString(printHeader.ToArray()), "filename");
+                    string[] strPartHeader = Regex.Split(Encoding.Default.GetString(partHeader.ToArray()), "filename");
 
-                    string[] nameSplit = strPrintHeader[1].Split('"');
+                    string[] nameSplit = strPartHeader[1].Split('"');
 
                     // The name alone, so the file stays in the folder.
                     string filename = Path.GetFileName(nameSplit[1]);

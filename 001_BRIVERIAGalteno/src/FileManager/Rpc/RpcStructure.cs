@@ -123,8 +123,7 @@ namespace BRIVERIA.Galteno.FileManager.Rpc
                     content = type == null ? null : Serializer.Deserialize(type, mStream);
                 }
 
-                var ret = new RpcRequest(rpc.Type, content, rpc.ClientCusid, rpc.ClientDeviceID);
-                return ret;
+                return new RpcRequest(rpc.Type, content, rpc.ClientCusid, rpc.ClientDeviceID);
             }
             catch (Exception e)
             {
@@ -236,8 +235,7 @@ namespace BRIVERIA.Galteno.FileManager.Rpc
                 content = type == null ? null : Serializer.Deserialize(type, mStream);
             }
 
-            var ret = new RpcResponse(rawRpc.Type, content);
-            return ret;
+            return new RpcResponse(rawRpc.Type, content);
         }
     }
 }

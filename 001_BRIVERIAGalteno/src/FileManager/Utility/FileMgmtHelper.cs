@@ -579,17 +579,17 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 packSize = 0;
                 if (ex is FileNotFoundException || ex is DirectoryNotFoundException)
                 {
-                    LogDebugStatic(ex, classname, "GetItemsInDirectory() -> Item(s) is not found.");
+                    LogDebugStatic(ex, classname, "PackItemsIntoFileBinary() -> Item(s) is not found.");
                     return FileManagerResult.TargetItemNotFound;
                 }
                 else if (ex is UnauthorizedAccessException || ex is IOException || ex is SecurityException)
                 {
-                    LogDebugStatic(ex, classname, "GetItemsInDirectory() -> Access denied.");
+                    LogDebugStatic(ex, classname, "PackItemsIntoFileBinary() -> Access denied.");
                     return FileManagerResult.SystemDenied;
                 }
                 else
                 {
-                    LogCriticalStatic(ex, classname, "GetItemsInDirectory() -> Error occurs.");
+                    LogCriticalStatic(ex, classname, "PackItemsIntoFileBinary() -> Error occurs.");
                     return FileManagerResult.SystemError;
                 }
             }

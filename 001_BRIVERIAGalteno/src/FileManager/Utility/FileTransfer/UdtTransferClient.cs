@@ -102,8 +102,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     int recordResult = 0;
                     long recordUploadLength = 0;
-                    DateTime _dtStart = DateTime.UtcNow;
-                    string recordStartTime = _dtStart.ToString("yyyy/MM/dd HH:mm:ss");
+                    string recordStartTime = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
                     try
                     {
                         _worker.Bind(_channel.Socket);
@@ -168,8 +167,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 random.GetBytes(blob);
             }
 
-            byte[] resultBytes = null;
-            resultBytes = await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(new P2pDownloadRequest()
+            byte[] resultBytes = await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(new P2pDownloadRequest()
             {
                 ChannelId = _channel.ID,
                 TaskId = transferId,
@@ -214,8 +212,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     int recordResult = 0;
                     long recordDownloadLength = 0;
-                    DateTime _dtStart = DateTime.UtcNow;
-                    string recordStartTime = _dtStart.ToString("yyyy/MM/dd HH:mm:ss");
+                    string recordStartTime = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
                     try
                     {
                         var sizeForReceive = p2pDownResp.Size - offset;
@@ -344,8 +341,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 random.GetBytes(blob);
             }
 
-            byte[] resultBytes = null;
-            resultBytes = await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(new ThumbsP2PRequest()
+            byte[] resultBytes = await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(new ThumbsP2PRequest()
             {
                 ChannelId = _channel.ID,
                 TaskId = transferId,
@@ -361,11 +357,11 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             }
             LogDebug("RpcRequest ThumbsP2PRequest return byte array with length [" + resultBytes?.Length + "]");
 
-            var p2pDownResp = RpcResponse.Unpack(resultBytes).Content as ThumbsP2PResponse;
-            LogDebug("ThumbsP2PResponse : [Result:" + ((FileManagerResult)p2pDownResp?.Result).ToString() + "], [Size:" + p2pDownResp?.Size + "]");
+            var thumbsResp = RpcResponse.Unpack(resultBytes).Content as ThumbsP2PResponse;
+            LogDebug("ThumbsP2PResponse : [Result:" + ((FileManagerResult)thumbsResp?.Result).ToString() + "], [Size:" + thumbsResp?.Size + "]");
 
             //-- STEP2: Start verify and transfer
-            if (p2pDownResp.Result == (int)FileManagerResult.Success)
+            if (thumbsResp.Result == (int)FileManagerResult.Success)
             {
                 //-- STEP2-1: Create UDT Worker
                 _worker = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
@@ -392,19 +388,18 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 var ret = new ThumbnailStreamInfo
                 {
                     _toStream = new QueueStream(),
-                    Size = p2pDownResp.Size,
-                    Checksum = p2pDownResp.Checksum,
+                    Size = thumbsResp.Size,
+                    Checksum = thumbsResp.Checksum,
                 };
-                LogDebug($"GetThumbnailStream() --> Start downloading task [{transferId}] in length [{p2pDownResp.Size}].");
+                LogDebug($"GetThumbnailStream() --> Start downloading task [{transferId}] in length [{thumbsResp.Size}].");
                 Task.Run(async () =>
                 {
                     int recordResult = 0;
                     long recordDownloadLength = 0;
-                    DateTime _dtStart = DateTime.UtcNow;
-                    String recordStartTime = _dtStart.ToString("yyyy/MM/dd HH:mm:ss");
+                    String recordStartTime = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
                     try
                     {
-                        var sizeForReceive = p2pDownResp.Size - offset;
+                        var sizeForReceive = thumbsResp.Size - offset;
 
                         recordDownloadLength = await StartReceivingTask(_worker, blob, ret._toStream, sizeForReceive, cancelToken);
                     }
@@ -431,21 +426,21 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                 return ret;
             }
-            else if (p2pDownResp.Result == (int)FileManagerResult.AccessDenied)
+            else if (thumbsResp.Result == (int)FileManagerResult.AccessDenied)
             {
                 throw new AccessViolationException("Not allowed to getting thumbnail.");
             }
-            else if (p2pDownResp.Result == (int)FileManagerResult.ArgumentsError)
+            else if (thumbsResp.Result == (int)FileManagerResult.ArgumentsError)
             {
                 throw new ArgumentException("Paths null or empty.");
             }
-            else if (p2pDownResp.Result == (int)FileManagerResult.DimensionOutOfRange)
+            else if (thumbsResp.Result == (int)FileManagerResult.DimensionOutOfRange)
             {
                 throw new ArgumentException("Dimension Out Of Range");
             }
             else
             {
-                throw new Exception($"Failed to download thumbnail and get result code [{(FileManagerResult)p2pDownResp.Result}].");
+                throw new Exception($"Failed to download thumbnail and get result code [{(FileManagerResult)thumbsResp.Result}].");
             }
         }
 
