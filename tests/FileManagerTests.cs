@@ -34,8 +34,8 @@ namespace Galteno.Tests
             var t = new DateTime(2020, 1, 1);
             foreach (var (name, size, day) in new[] { ("b.txt", 3, 2), ("a.log", 1, 3), ("c.bin", 2, 1) })
             {
-                File.WriteAllBytes(P(name), Enumerable.Repeat((byte)name[0], size).ToArray());
-                File.SetLastWriteTime(P(name), t.AddDays(day));
+                File.WriteAllBytes(InRoot(name), Enumerable.Repeat((byte)name[0], size).ToArray());
+                File.SetLastWriteTime(InRoot(name), t.AddDays(day));
             }
             Grant(Owner, AllRights);
         }
@@ -49,7 +49,7 @@ namespace Galteno.Tests
             Directory.Delete(_root, true);
         }
 
-        private string P(string name) => Path.Combine(_root, name);
+        private string InRoot(string name) => Path.Combine(_root, name);
 
         private void Grant(string cusid, int rights)
         {
@@ -73,9 +73,9 @@ namespace Galteno.Tests
             var connector = CloudStandIn.CoreTargets();
             byte[] Call(byte[] body) => ((MemoryStream)connector.ProcessAsync(new OnPremiseTargetRequest { Url = "FileManager", Stream = new MemoryStream(body) }).Result.Stream).ToArray();
 
-            var upload = RpcResponse.Unpack(Call(RpcRequest.Pack(new UploadRequest { FileName = "new.txt", DirPath = P("d"), FileData = new byte[] { 7, 8 } }, Owner, "dev")));
-            Assert.Equal(0, (int)upload.Content);
-            var listing = (NavigateResult)RpcResponse.Unpack(Call(RpcRequest.Pack(new NavigateRequest { DirPath = P("d") }, Owner, "dev"))).Content;
+            var upload = RpcResponse.Unpack(Call(RpcRequest.Pack(new UploadRequest { FileName = "new.txt", DirPath = InRoot("d"), FileData = new byte[] { 7, 8 } }, Owner, "dev")));
+            Assert.Equal((int)R.Success, (int)upload.Content);
+            var listing = (NavigateResult)RpcResponse.Unpack(Call(RpcRequest.Pack(new NavigateRequest { DirPath = InRoot("d") }, Owner, "dev"))).Content;
             Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(listing.Container.PathItems.Single(i => i.Name == "new.txt").AbsolutePath));
         }
 
@@ -107,7 +107,7 @@ namespace Galteno.Tests
         public void NavigateEmptyPathListsDrives()
         {
             var drives = (NavigateResult)Send(new NavigateRequest { DirPath = string.Empty });
-            Assert.Equal(0, drives.Result);
+            Assert.Equal((int)R.Success, drives.Result);
             Assert.NotEqual(0, drives.Container.TotalCount);
             Assert.All(drives.Container.PathItems, d => Assert.True(d.IsDirectory && Directory.Exists(d.AbsolutePath)));
         }
@@ -115,14 +115,14 @@ namespace Galteno.Tests
         [Fact]
         public void RefusesAccountsWithoutRuleOrRight()
         {
-            Assert.Equal(1, ((NavigateResult)Send(new NavigateRequest { DirPath = _root }, "fmtest-none")).Result);
+            Assert.Equal((int)R.PermissionDenied, ((NavigateResult)Send(new NavigateRequest { DirPath = _root }, "fmtest-none")).Result);
             Grant(Reader, (int)(FileManagerRights.Navigate | FileManagerRights.Get));
-            Assert.Equal(1, (int)Send(new UploadRequest { FileName = "x", DirPath = _root, FileData = new byte[1] }, Reader));
-            Assert.Equal(1, (int)Send(new MoveRequest { ItemPaths = new[] { P("a.log") }, DirPath = P("d") }, Reader));
-            Assert.Equal(1, (int)Send(new RenameRequest { ItemPath = P("a.log"), NewName = "z" }, Reader));
+            Assert.Equal((int)R.PermissionDenied, (int)Send(new UploadRequest { FileName = "x", DirPath = _root, FileData = new byte[1] }, Reader));
+            Assert.Equal((int)R.PermissionDenied, (int)Send(new MoveRequest { ItemPaths = new[] { InRoot("a.log") }, DirPath = InRoot("d") }, Reader));
+            Assert.Equal((int)R.PermissionDenied, (int)Send(new RenameRequest { ItemPath = InRoot("a.log"), NewName = "z" }, Reader));
             Grant(Navigator, (int)FileManagerRights.Navigate);
-            Assert.Equal(BitConverter.GetBytes(1), (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("a.log") } }, Navigator));
-            Assert.Equal(1, ((ThumbsResponse)Send(new ThumbsRequest { Paths = new[] { P("a.log") }, Dimension = 8 }, Navigator)).Result);
+            Assert.Equal(BitConverter.GetBytes((int)R.PermissionDenied), (byte[])Send(new DownloadRequest { ItemPaths = new[] { InRoot("a.log") } }, Navigator));
+            Assert.Equal((int)R.PermissionDenied, ((ThumbsResponse)Send(new ThumbsRequest { Paths = new[] { InRoot("a.log") }, Dimension = 8 }, Navigator)).Result);
             Assert.Equal("a.log b.txt c.bin d", string.Join(" ", Directory.GetFileSystemEntries(_root).Select(Path.GetFileName).OrderBy(n => n)));
         }
 
@@ -136,41 +136,41 @@ namespace Galteno.Tests
         public void FileErrorsMapToResults(string op, string item, string target, R result)
         {
             object answer =
-                op == "move" ? Send(new MoveRequest { ItemPaths = new[] { P(item) }, DirPath = P(target) }) :
-                op == "copy" ? Send(new CopyRequest { ItemPaths = new[] { P(item) }, DirPath = P(target) }) :
-                op == "rename" ? Send(new RenameRequest { ItemPath = P(item), NewName = target }) :
-                op == "newfolder" ? Send(new CreateFolderRequest { FolderName = item, DirPath = P(target) }) :
-                Send(new UploadRequest { FileName = item, DirPath = P(target), FileData = new byte[1] });
+                op == "move" ? Send(new MoveRequest { ItemPaths = new[] { InRoot(item) }, DirPath = InRoot(target) }) :
+                op == "copy" ? Send(new CopyRequest { ItemPaths = new[] { InRoot(item) }, DirPath = InRoot(target) }) :
+                op == "rename" ? Send(new RenameRequest { ItemPath = InRoot(item), NewName = target }) :
+                op == "newfolder" ? Send(new CreateFolderRequest { FolderName = item, DirPath = InRoot(target) }) :
+                Send(new UploadRequest { FileName = item, DirPath = InRoot(target), FileData = new byte[1] });
             Assert.Equal((int)result, (int)answer);
         }
 
         [Fact]
         public void TakenNamesGetNumberSuffix()
         {
-            Assert.Equal(0, (int)Send(new CopyRequest { ItemPaths = new[] { P("a.log"), P("d") }, DirPath = _root }));
-            Assert.Equal(0, (int)Send(new UploadRequest { FileName = "a.log", DirPath = _root, FileData = new byte[1] }));
-            Assert.Equal(0, (int)Send(new CreateFolderRequest { FolderName = "d", DirPath = _root }));
-            Assert.Equal(0, (int)Send(new RenameRequest { ItemPath = P("b.txt"), NewName = "c.bin" }));
-            File.WriteAllText(P("d/c.bin"), "");
-            Assert.Equal(0, (int)Send(new MoveRequest { ItemPaths = new[] { P("c.bin") }, DirPath = P("d") }));
+            Assert.Equal((int)R.Success, (int)Send(new CopyRequest { ItemPaths = new[] { InRoot("a.log"), InRoot("d") }, DirPath = _root }));
+            Assert.Equal((int)R.Success, (int)Send(new UploadRequest { FileName = "a.log", DirPath = _root, FileData = new byte[1] }));
+            Assert.Equal((int)R.Success, (int)Send(new CreateFolderRequest { FolderName = "d", DirPath = _root }));
+            Assert.Equal((int)R.Success, (int)Send(new RenameRequest { ItemPath = InRoot("b.txt"), NewName = "c.bin" }));
+            File.WriteAllText(InRoot("d/c.bin"), "");
+            Assert.Equal((int)R.Success, (int)Send(new MoveRequest { ItemPaths = new[] { InRoot("c.bin") }, DirPath = InRoot("d") }));
             Assert.Equal("a (0).log a (1).log a.log c (0).bin d d (0) d (1)", string.Join(" ", List(OrderType.AscByName).OrderBy(n => n)));
-            Assert.Equal("c (0).bin c.bin", string.Join(" ", Directory.GetFiles(P("d")).Select(Path.GetFileName).OrderBy(n => n)));
+            Assert.Equal("c (0).bin c.bin", string.Join(" ", Directory.GetFiles(InRoot("d")).Select(Path.GetFileName).OrderBy(n => n)));
         }
 
         [Fact]
         public void DownloadsOneItemRawAndSeveralAsZip()
         {
-            Assert.Equal(File.ReadAllBytes(P("b.txt")), (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("b.txt") } }));
-            var zipped = (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("a.log"), P("c.bin") } });
+            Assert.Equal(File.ReadAllBytes(InRoot("b.txt")), (byte[])Send(new DownloadRequest { ItemPaths = new[] { InRoot("b.txt") } }));
+            var zipped = (byte[])Send(new DownloadRequest { ItemPaths = new[] { InRoot("a.log"), InRoot("c.bin") } });
             using (var zip = new ZipArchive(new MemoryStream(zipped)))
             {
                 Assert.Equal("a.log c.bin", string.Join(" ", zip.Entries.Select(e => e.FullName)));
                 Assert.Equal(2, zip.GetEntry("c.bin").Length);
             }
-            Assert.Equal(BitConverter.GetBytes((int)R.TargetItemNotFound), (byte[])Send(new DownloadRequest { ItemPaths = new[] { P("none") } }));
+            Assert.Equal(BitConverter.GetBytes((int)R.TargetItemNotFound), (byte[])Send(new DownloadRequest { ItemPaths = new[] { InRoot("none") } }));
             // One folder is zipped too.
-            File.WriteAllText(Path.Combine(P("d"), "e.txt"), "e");
-            using (var zip = new ZipArchive(new MemoryStream((byte[])Send(new DownloadRequest { ItemPaths = new[] { P("d") } }))))
+            File.WriteAllText(Path.Combine(InRoot("d"), "e.txt"), "e");
+            using (var zip = new ZipArchive(new MemoryStream((byte[])Send(new DownloadRequest { ItemPaths = new[] { InRoot("d") } }))))
             {
                 Assert.Equal("d/e.txt", zip.Entries.Single().FullName);
             }
@@ -179,12 +179,12 @@ namespace Galteno.Tests
         [Fact]
         public void ThumbnailsScaleEachImage()
         {
-            new Bitmap(40, 20).Save(P("w.png"), ImageFormat.Png);
-            new Bitmap(10, 30).Save(P("t.jpg"), ImageFormat.Jpeg);
-            var thumbs = (ThumbsResponse)Send(new ThumbsRequest { Paths = new[] { P("w.png"), P("t.jpg"), P("a.log"), P("none") }, Dimension = 20 });
-            Assert.Equal(0, thumbs.Result);
+            new Bitmap(40, 20).Save(InRoot("w.png"), ImageFormat.Png);
+            new Bitmap(10, 30).Save(InRoot("t.jpg"), ImageFormat.Jpeg);
+            var thumbs = (ThumbsResponse)Send(new ThumbsRequest { Paths = new[] { InRoot("w.png"), InRoot("t.jpg"), InRoot("a.log"), InRoot("none") }, Dimension = 20 });
+            Assert.Equal((int)R.Success, thumbs.Result);
             Assert.Equal(new[] { "20x10", "7x20" }, thumbs.Thumbs.Take(2).Select(t => { using (var i = Image.FromStream(new MemoryStream(t.Data))) return $"{i.Width}x{i.Height}"; }));
-            Assert.Equal(new[] { 0, 0, (int)R.InvalidPath, (int)R.TargetItemNotFound }, thumbs.Thumbs.Select(t => t.Result));
+            Assert.Equal(new[] { (int)R.Success, (int)R.Success, (int)R.InvalidPath, (int)R.TargetItemNotFound }, thumbs.Thumbs.Select(t => t.Result));
         }
 
         [Theory]
@@ -193,7 +193,7 @@ namespace Galteno.Tests
         [InlineData(true, 1025, R.DimensionOutOfRange)]
         public void ThumbnailArgumentsAreChecked(bool withPath, int dimension, R result)
         {
-            var thumbs = (ThumbsResponse)Send(new ThumbsRequest { Paths = withPath ? new[] { P("a.log") } : new string[0], Dimension = dimension });
+            var thumbs = (ThumbsResponse)Send(new ThumbsRequest { Paths = withPath ? new[] { InRoot("a.log") } : new string[0], Dimension = dimension });
             Assert.Equal((int)result, thumbs.Result);
         }
     }

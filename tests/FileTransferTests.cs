@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Galteno.Tests
 {
-    // J2/J3: the download and upload targets, each request handed to FileTransferHandler by the connector.
+    // The download and upload targets, each request handed to FileTransferHandler by the connector.
     [Collection("Core")]
     public class FileTransferTests : IDisposable
     {
@@ -61,12 +61,12 @@ namespace Galteno.Tests
             return (response, data.ToArray());
         }
 
-        private string File(string name, int size)
+        private string RandomFile(string name, int size)
         {
             var data = new byte[size];
             new Random(size).NextBytes(data);
             string path = Path.Combine(_dir, name);
-            System.IO.File.WriteAllBytes(path, data);
+            File.WriteAllBytes(path, data);
             return path;
         }
 
@@ -75,8 +75,8 @@ namespace Galteno.Tests
         [Fact]
         public async Task DownloadRoutesServeSizeFileFromRetryOffsetChecksumAndQrcodeFile()
         {
-            string path = File("a.bin", 5 * 1024 * 1024 + 7);
-            byte[] data = System.IO.File.ReadAllBytes(path);
+            string path = RandomFile("a.bin", 5 * 1024 * 1024 + 7);
+            byte[] data = File.ReadAllBytes(path);
 
             Assert.Equal(data.Length.ToString(), Encoding.UTF8.GetString((await Send("download/size", null, "fromfile", Uri.EscapeDataString(path))).Body));
             var file = await Send("download/file", null, "fromfile", path, "retry", "1000");
@@ -104,7 +104,7 @@ namespace Galteno.Tests
         [InlineData("sub", (int)FileManagerRights.Get, false, "qrupload 403 2")]
         public async Task RulesDecideWhatAnotherAccountMayGetAndAdd(string rulePath, int rights, bool applyToSubdirectory, string expected)
         {
-            string path = File("sub/b.txt", 10);
+            string path = RandomFile("sub/b.txt", 10);
             string cusid = "guest-" + Guid.NewGuid();
             var who = rulePath == null ? new string[0] : new[] { "selfcusid", cusid, "deviceID", "device" };
             if (rights != 0)
@@ -139,7 +139,7 @@ namespace Galteno.Tests
             byte[] data = Encoding.UTF8.GetBytes("upload body");
             string[] to = { "tofolder", Uri.EscapeDataString(_dir), "tempname", "t.tmp" };
             Assert.Equal("0", Encoding.UTF8.GetString((await Send("upload/size", null, to.Concat(new[] { "isretry", "true", "clientfilename", "c.txt", "clientfilesize", "11" }).ToArray())).Body));
-            System.IO.File.WriteAllBytes(Path.Combine(_dir, "c.txt"), data);
+            File.WriteAllBytes(Path.Combine(_dir, "c.txt"), data);
             Assert.Equal("-1", Encoding.UTF8.GetString((await Send("upload/size", null, to.Concat(new[] { "isretry", "true", "clientfilename", "c.txt", "clientfilesize", "11" }).ToArray())).Body));
 
             Assert.Equal(Md5(data), Encoding.UTF8.GetString((await Send("upload/file", data, to)).Body));
@@ -151,8 +151,8 @@ namespace Galteno.Tests
                 var v2 = await Send("upload/file_v2", data, "tofolder", _dir, "tempname", $"v{i}.tmp", "filename", "d%20e.txt", "checksum", Md5(data), "retry", data.Length.ToString());
                 Assert.Equal(Md5(data), Encoding.UTF8.GetString(v2.Body));
             }
-            Assert.Equal(data, System.IO.File.ReadAllBytes(Path.Combine(_dir, "d e.txt")));
-            Assert.Equal(data, System.IO.File.ReadAllBytes(Path.Combine(_dir, "d e (0).txt")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "d e.txt")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "d e (0).txt")));
             Assert.Equal(new[] { "UploadStart", "UploadCompleted", "UploadStart", "UploadCompleted" }, _notifications.Select(n => n.Split(' ')[0]));
             Assert.EndsWith("d e (0).txt", _notifications[3]);
         }
@@ -160,12 +160,12 @@ namespace Galteno.Tests
         [Fact]
         public async Task QrcodeUploadSavesTheMultipartFileUnderItsName()
         {
-            byte[] data = System.IO.File.ReadAllBytes(File("src.bin", 3 * 1024 * 1024));
+            byte[] data = File.ReadAllBytes(RandomFile("src.bin", 3 * 1024 * 1024));
             byte[] body = Encoding.ASCII.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"q.bin\"\r\nContent-Type: application/octet-stream\r\n\r\n")
                 .Concat(data).Concat(Encoding.ASCII.GetBytes("\r\n--XyZ--\r\n")).ToArray();
             var result = await Send("upload/qrcodefile", body, "tofolder", _dir, "filesize", body.Length.ToString());
             Assert.Equal("Upload success", Encoding.UTF8.GetString(result.Body));
-            Assert.Equal(data, System.IO.File.ReadAllBytes(Path.Combine(_dir, "q.bin")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "q.bin")));
 
             // A body cut short saves nothing and leaves no temp file behind.
             var cut = await Send("upload/qrcodefile", body.Take(1000).ToArray(), "tofolder", _dir, "filesize", body.Length.ToString());
@@ -185,7 +185,7 @@ namespace Galteno.Tests
             var result = await Send(url, new byte[] { 1, 2 }, "fromfile", Path.Combine(_dir, "none.bin"), "tofolder", _dir, "tempname", "t.tmp",
                 "filename", "x.txt", "checksum", Md5(new byte[] { 1, 2 }), header, header == "fromfile" ? Path.Combine(_dir, value) : value);
             Assert.Equal(HttpStatusCode.ExpectationFailed, result.Response.StatusCode);
-            Assert.False(System.IO.File.Exists(Path.Combine(_dir, "x.txt")));
+            Assert.False(File.Exists(Path.Combine(_dir, "x.txt")));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Galteno.Tests
     /// </summary>
     public sealed class RdpEchoFixture : IDisposable
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 3389);
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, P2pRdpProxyTask.RdpPort);
 
         public RdpEchoFixture()
         {

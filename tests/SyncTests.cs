@@ -108,10 +108,10 @@ namespace Galteno.Tests
             Assert.Equal(_dir, restarted.SyncRoots[root].LocalPath);
 
             string other = Directory.CreateDirectory(Path.Combine(_dir, "other")).FullName;
-            Assert.Equal(0, Rpc<SyncRootUpdateRequest, SyncRootUpdateResponse>(new SyncRootUpdateRequest { RootId = root, LocalPath = other }).Result);
+            Assert.Equal((int)FileManagerResult.Success, Rpc<SyncRootUpdateRequest, SyncRootUpdateResponse>(new SyncRootUpdateRequest { RootId = root, LocalPath = other }).Result);
             Assert.Equal(other, Rpc<SyncRootsQueryRequest, SyncRootsQueryResponse>(new SyncRootsQueryRequest()).Roots[root]);
 
-            Assert.Equal(0, Rpc<SyncRootRemoveRequest, SyncRootRemoveResponse>(new SyncRootRemoveRequest { RootId = root }).Result);
+            Assert.Equal((int)FileManagerResult.Success, Rpc<SyncRootRemoveRequest, SyncRootRemoveResponse>(new SyncRootRemoveRequest { RootId = root }).Result);
             Assert.False(Rpc<SyncRootsQueryRequest, SyncRootsQueryResponse>(new SyncRootsQueryRequest()).Roots.ContainsKey(root));
         }
 
@@ -134,14 +134,14 @@ namespace Galteno.Tests
             string root = AddRoot(_dir);
             string id = UploadBlock(root, "", "a.txt", 0, "data").Body;
 
-            Assert.Equal(0, Rpc<SyncItemMoveRequest, SyncItemMoveResponse>(new SyncItemMoveRequest { RootId = root, ItemId = id, NewName = "b.txt" }).Result);
+            Assert.Equal((int)FileManagerResult.Success, Rpc<SyncItemMoveRequest, SyncItemMoveResponse>(new SyncItemMoveRequest { RootId = root, ItemId = id, NewName = "b.txt" }).Result);
             Assert.False(File.Exists(Path.Combine(_dir, "a.txt")));
             var copy = Rpc<SyncItemCopyRequest, SyncItemCopyResponse>(new SyncItemCopyRequest { RootId = root, ItemId = id, NewName = "c.txt" });
-            Assert.Equal(0, copy.Result);
+            Assert.Equal((int)FileManagerResult.Success, copy.Result);
             Assert.Equal("data", File.ReadAllText(Path.Combine(_dir, "c.txt")));
             Assert.Equal(new Dictionary<string, string> { { id, "b.txt" }, { copy.ItemId, "c.txt" } }, QueryItems(root));
 
-            Assert.Equal(0, Rpc<SyncItemRemoveRequest, SyncItemRemoveResponse>(new SyncItemRemoveRequest { RootId = root, ItemId = id }).Result);
+            Assert.Equal((int)FileManagerResult.Success, Rpc<SyncItemRemoveRequest, SyncItemRemoveResponse>(new SyncItemRemoveRequest { RootId = root, ItemId = id }).Result);
             Assert.False(File.Exists(Path.Combine(_dir, "b.txt")));
             Assert.Equal(new[] { copy.ItemId }, QueryItems(root).Keys);
         }
