@@ -6,10 +6,10 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/../.." && pwd)
 port=${GALTENO_CLOUD_PORT:-5080}
 dotnet build "$root/tests/Galteno.Tests.csproj" -nologo -v q
-dotnet build "$root/001_BRIVERIAGalteno/start/Galteno.Start.csproj" -nologo -v q
+dotnet build "$root/BRIVERIA.Galteno.CmdManager/start/Galteno.Start.csproj" -nologo -v q
 Logging__LogLevel__Default=Warning dotnet "$root/stubs/RelayServer/bin/Debug/net10.0/RelayServer.dll" --urls "http://127.0.0.1:$port" &
 cloud=$!
 trap 'kill $cloud 2>/dev/null' EXIT
 for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
 export PATH="$root/stubs/netsh:$PATH" MONO_IOMAP=all
-mono "$root/001_BRIVERIAGalteno/start/bin/Debug/net48/Galteno.Start.exe" --server "http://127.0.0.1:$port/" "$@"
+mono "$root/BRIVERIA.Galteno.CmdManager/start/bin/Debug/net48/Galteno.Start.exe" --server "http://127.0.0.1:$port/" "$@"
