@@ -21,7 +21,7 @@ using Xunit;
 namespace Galteno.Tests
 {
     /// <summary>
-    /// The RDP service on 3389 is a device: a plain TCP echo on 127.0.0.1:3389 stands in for it.
+    /// Windows' RDP service on 3389 is not rebuilt: a plain TCP echo on 127.0.0.1:3389 stands in for it.
     /// </summary>
     public sealed class RdpEchoFixture : IDisposable
     {
