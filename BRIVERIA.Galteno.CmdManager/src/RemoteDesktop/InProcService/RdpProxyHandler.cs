@@ -206,7 +206,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
 
                             var stopTcpRdpResponse = new StopTcpProxyResponse
                             {
-                                Result = 0,
+                                Result = (int)RdpSettingState.Ready,
                             };
                             response = RpcResponse.Pack(RpcType.StopTcpProxy, stopTcpRdpResponse);
                             break;
