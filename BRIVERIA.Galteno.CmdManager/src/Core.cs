@@ -509,7 +509,8 @@ namespace BRIVERIA.Galteno
 
                             _streamingServer = new System.Web.Http.SelfHost.HttpSelfHostServer(config);
                             // Blocks until the server is open. Any exception here falls into the
-                            // catch below, which lets go of the unopened server and returns false,
+                            // catch below, which closes the unopened server (its receive loop would
+                            // otherwise keep holding pool workers) and lets go of it, returning false,
                             // so the next call starts one again.
                             _streamingServer.OpenAsync().Wait();
                             LogCritical($"[StartStreamingServer] Start Streaming Server: {StreamingServerPort}");
@@ -530,6 +531,7 @@ namespace BRIVERIA.Galteno
                 catch(Exception ex)
                 {
                     LogCritical("[StartStreamingServer] Start Streaming Server exception: " + ex.ToString());
+                    _streamingServer?.CloseAsync().Wait();
                     _streamingServer = null;
                     return false;
                 }
